@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using static NORVIVO.UiParts;
@@ -25,7 +26,7 @@ public sealed class BratetecRuleDialog
     private readonly string? sourceCur;
     private List<string>? sources;
     private bool loading = true;
-    private (string, BratetecRule?)? result;
+    private (string act, BratetecRule? rule)? result;
 
     public BratetecRuleDialog(Window owner, BratetecRule? rule, List<string> scenes)
     {
@@ -174,5 +175,5 @@ public sealed class BratetecRuleDialog
     /// Returns null when the dialog is cancelled or closed; otherwise ("save", rule) or ("delete",
     /// null).
     /// </summary>
-    public (string, BratetecRule?)? Run() => w.ShowDialog() == true ? result : null;
+    public (string act, BratetecRule? rule)? Run() => w.ShowDialog() == true ? result : null;
 }

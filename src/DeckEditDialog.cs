@@ -61,7 +61,7 @@ public sealed class DeckEditDialog
 
         err = Add(root, Text("", "Error", true), Gap);
         Add(Dialogs.Footer(w), HBox([Btn(T.Label("dlg_cancel"), "Small", () => w.DialogResult = false),
-                                     Btn(T.Label("dlg_save"), "SmallPrimary", Save)], space: 8), Gap);
+                                     Btn(T.Label("dlg_save"), "SmallPrimary", Save)], spacing: 8), Gap);
         ShowSteps();
 
         // Focus is set once the window has loaded, since before then the field can't take it.
@@ -153,7 +153,7 @@ public sealed class DeckEditDialog
         // On a failed check the dialog stays open and shows the message, with {n} filled from the
         // check's number.
         if (StreamDeck.CheckButton(name.Text, built) is var bad && bad != null)
-        { err.Text = T.Label(bad.Value.key).Replace("{n}", bad.Value.n.ToString()); return; }
+        { err.Text = T.Label(bad.Value.key).Replace("{n}", bad.Value.num.ToString()); return; }
         // An edited button keeps its id, source, place and skipped list; a new one gets a fresh id
         // and the source "mine".
         result = new LibButton(orig?.Id ?? StreamDeck.NewId(), name.Text.Trim(),

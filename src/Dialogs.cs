@@ -128,7 +128,7 @@ public sealed class SigWallRuleDialog
     private readonly TextBlock err;
     private (string Action, WallRule? Rule)? result;
 
-    public SigWallRuleDialog(Window owner, WallRule? rule)
+    public SigWallRuleDialog(Window owner, WallRule? rule = null)
     {
         // A new rule starts at 1 to 100 hearts; the passed rule object itself is never changed
         // here.

@@ -131,7 +131,7 @@ public sealed class GroupDialog
             curDeck = rule["deck"] is JsonObject ? ConfigStore.ToRule(rule).Deck : null;
             deck = Dialogs.Combo(["(안 씀)"], "(안 씀)");
             FillDecks(curDeck?.Id);
-            var deckBoxes = UiParts.HBox([deck, UiParts.Btn(UiParts.T.Label("deck_manage"), "Small", ManageDecks)], UiParts.HalfGap, align: 0);
+            var deckBoxes = UiParts.HBox([deck, UiParts.Btn(UiParts.T.Label("deck_manage"), "Small", ManageDecks)], UiParts.HalfGap, star: 0);
             Row(next, UiParts.T.Label("group_deck"), deckBoxes);
             deckHint = UiParts.Text("", "Muted", true);
             Row(next + 1, "", deckHint);
@@ -202,7 +202,7 @@ public sealed class GroupDialog
         footText.SetResourceReference(TextBlock.FontSizeProperty, "S.Footer");
         footText.SetResourceReference(TextBlock.ForegroundProperty, "C.button_text");
         this.putBtn = UiParts.Btn(UiParts.T.Label("group_pick_put"), "SmallPrimary", PutPicked);
-        var foot = Section(UiParts.HBox([footText, putBtn], 8, align: 0), "C.field", new Thickness(12, 8, 12, 8), new Thickness(0, 1, 0, 0));
+        var foot = Section(UiParts.HBox([footText, putBtn], 8, star: 0), "C.field", new Thickness(12, 8, 12, 8), new Thickness(0, 1, 0, 0));
         foot.CornerRadius = new CornerRadius(0, 0, 13, 13);
 
         var box = new StackPanel();
@@ -318,7 +318,7 @@ public sealed class GroupDialog
         return grid;
     }
 
-    private static Grid Cells(FrameworkElement[] items) => UiParts.HBox(items, 10, align: 3);
+    private static Grid Cells(FrameworkElement[] items) => UiParts.HBox(items, 10, star: 3);
 
     private void ShowTab(int i)
     {
@@ -406,7 +406,7 @@ public sealed class GroupDialog
             }
             var name = new TextBlock { Text = (t.File != "" ? t.File : "알림음") + how, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             if (dim) name.SetResourceReference(TextBlock.ForegroundProperty, "C.muted");
-            return UiParts.HBox(new FrameworkElement[] { btn, name }, 6, align: 1);
+            return UiParts.HBox(new FrameworkElement[] { btn, name }, 6, star: 1);
         }
         if (t.Type == "voice")
         {
@@ -419,7 +419,7 @@ public sealed class GroupDialog
             pill.SetResourceReference(Border.BackgroundProperty, "C.chip");
             var name = new TextBlock { Text = UiParts.T.Label("group_no_sound") + how, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             name.SetResourceReference(TextBlock.ForegroundProperty, "C.muted");
-            return UiParts.HBox(new FrameworkElement[] { pill, name }, 6, align: 1);
+            return UiParts.HBox(new FrameworkElement[] { pill, name }, 6, star: 1);
         }
         var t0 = new TextBlock { Text = Dialogs.TierKindText(t), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         t0.SetResourceReference(TextBlock.ForegroundProperty, "C.muted");

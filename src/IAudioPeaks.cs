@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 namespace NORVIVO;
 
-/// <summary> [t0, t1] 구간의 피크(dB)와 길이. </summary>
+/// <summary> [t0, t1] 구간의 소리 크기 표본. </summary>
 public interface IAudioPeaks
 {
     /// <summary>
-    /// Each entry pairs a peak level in dB with how long it lasts.
+    /// Each entry pairs a sample time with its linear peak level (0..1).
     /// </summary>
-    List<(double peakDb, double dur)> Peaks(double t0, double t1);
+    List<(double T, double Peak)> Peaks(double t0, double t1);
 }

@@ -40,7 +40,7 @@ public sealed class RuleDialog
         timeline = new ComboBox();
         FillTimelines(timelineNames, rule.Timeline);
         if (AppInfo.FeatureOn("timeline"))
-            Row(3, "타임라인", UiParts.HBox(new FrameworkElement[] { timeline, UiParts.Btn(T.Label("timeline_edit"), null, OpenTimeline) }, hAlign: 0));   // +타임라인 편집
+            Row(3, "타임라인", UiParts.HBox(new FrameworkElement[] { timeline, UiParts.Btn(T.Label("timeline_edit"), null, OpenTimeline) }, star: 0));   // +타임라인 편집
 
         yyItems = Dialogs.YYCamItems(rule.Yycam);
         yycam = Dialogs.Combo(new[] { "(없음)" }.Concat(yyItems.Select(x => x.Name)), "(없음)");

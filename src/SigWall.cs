@@ -154,7 +154,7 @@ public sealed class SigWall
     }
 
     /// <summary>개수별 그림(one)을 개수 순서로.</summary>
-    public static List<(int, string)> OneImages(JsonObject? heart)
+    public static List<(int Round, string Image)> OneImages(JsonObject? heart)
     {
         if (heart?["one"] is not JsonObject one) return new();
         // The digits-only check rejects keys like "+5" or " 5" that int.TryParse would still
@@ -209,7 +209,7 @@ public sealed class SigWall
     }
 
     /// <summary>숫자 규칙 하나가 쓰는 기본 그림들. 같은 개수의 개별 그림이 있으면 그것 하나, 아니면 개수 구간 그림을 min..max 단계마다.</summary>
-    public static List<(int, int, string)> RuleImages(JsonObject heart, WallRule rule)
+    public static List<(int Lo, int Hi, string Sig)> RuleImages(JsonObject heart, WallRule rule)
     {
         // An image for that exact count is only used when the rule covers a single count.
         if (rule.Max == rule.Min && OneTier(heart, rule.Min) is { } one)

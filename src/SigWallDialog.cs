@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
@@ -38,7 +39,7 @@ public sealed class SigWallDialog
         var onHint = UiParts.Text(T.Label("wall_enable_hint"), "Muted", true);
         onHint.Margin = new Thickness(0, 2, 0, 0);
         onText.Children.Add(onHint);
-        c.Add(RowBorder(UiParts.HBox([onSw, onText], gap: UiParts.Gap, stretchIndex: 1), false));
+        c.Add(RowBorder(UiParts.HBox([onSw, onText], spacing: UiParts.Gap, star: 1), false));
 
         var stackSw = new CheckBox { IsChecked = SigWall.StackOn(Cfg), Style = (Style)Application.Current.Resources["Switch"], VerticalAlignment = VerticalAlignment.Center };
         stackSw.Click += (_, _) => { Cfg["sig_wall_stack"] = stackSw.IsChecked == true; save(); };
@@ -47,7 +48,7 @@ public sealed class SigWallDialog
         var stackHint = UiParts.Text(T.Label("wall_stack_hint"), "Muted", true);
         stackHint.Margin = new Thickness(0, 2, 0, 0);
         stackText.Children.Add(stackHint);
-        c.Add(RowBorder(UiParts.HBox([stackSw, stackText], gap: UiParts.Gap, stretchIndex: 1), false));
+        c.Add(RowBorder(UiParts.HBox([stackSw, stackText], spacing: UiParts.Gap, star: 1), false));
 
         var onceSw = new CheckBox { IsChecked = SigWall.OnceOn(Cfg), Style = (Style)Application.Current.Resources["Switch"], VerticalAlignment = VerticalAlignment.Center };
         onceSw.Click += (_, _) => { Cfg["sig_wall_once"] = onceSw.IsChecked == true; save(); };
@@ -56,7 +57,7 @@ public sealed class SigWallDialog
         var onceHint = UiParts.Text(T.Label("wall_once_hint"), "Muted", true);
         onceHint.Margin = new Thickness(0, 2, 0, 0);
         onceText.Children.Add(onceHint);
-        c.Add(RowBorder(UiParts.HBox([onceSw, onceText], gap: UiParts.Gap, stretchIndex: 1), false));
+        c.Add(RowBorder(UiParts.HBox([onceSw, onceText], spacing: UiParts.Gap, star: 1), false));
 
         var fonts = SigWall.Fonts();
         var jv = Cfg["sig_wall_font"] as JsonValue;
@@ -124,7 +125,7 @@ public sealed class SigWallDialog
         sampleHint.Margin = new Thickness(0, 2, 0, 0);
         sampleBox.Children.Add(sampleHint);
         sample.VerticalAlignment = VerticalAlignment.Center;
-        c.Add(RowBorder(UiParts.HBox([sample, sampleBox], gap: UiParts.Gap, stretchIndex: 1), false), gap: UiParts.Gap);
+        c.Add(RowBorder(UiParts.HBox([sample, sampleBox], spacing: UiParts.Gap, star: 1), false), gap: UiParts.Gap);
 
         var panda = new CheckBox { IsChecked = SigWall.PandaOn(Cfg), Style = (Style)Application.Current.Resources["Switch"], VerticalAlignment = VerticalAlignment.Center };
         panda.Click += (_, _) => { Cfg["sig_wall_panda"] = panda.IsChecked == true; save(); };
@@ -133,7 +134,7 @@ public sealed class SigWallDialog
         var pandaHint = UiParts.Text(T.Label("wall_panda_hint"), "Muted", true);
         pandaHint.Margin = new Thickness(0, 2, 0, 0);
         pandaText.Children.Add(pandaHint);
-        c.Add(RowBorder(UiParts.HBox([panda, pandaText], gap: UiParts.Gap, stretchIndex: 1), false), gap: UiParts.Gap);
+        c.Add(RowBorder(UiParts.HBox([panda, pandaText], spacing: UiParts.Gap, star: 1), false), gap: UiParts.Gap);
 
         // 조건
         c.Add(UiParts.HBox([UiParts.CardTitle(T.Label("wall_rules_title"), "wall"),
@@ -185,7 +186,7 @@ public sealed class SigWallDialog
 
     static JsonObject FromRule(WallRule r) => new() { ["min"] = r.Min, ["max"] = r.Max, ["caption"] = r.Caption };
 
-    internal static Border RowBorder(FrameworkElement child, bool hit)
+    internal static Border RowBorder(FrameworkElement child, bool hit = false)
     {
         var b = new Border
         {
@@ -303,7 +304,7 @@ public sealed class SigWallDialog
         var line = new List<FrameworkElement> { mid, pics, UiParts.HBox([cb, capText], 6) };
         line.AddRange(ctrls);
         // A row with a tag gets the highlighted border style.
-        rows.Add(RowBorder(UiParts.HBox(line, UiParts.Gap, stretchIndex: 1), tag is not null), gap: UiParts.HalfGap);
+        rows.Add(RowBorder(UiParts.HBox(line, UiParts.Gap, star: 1), tag is not null), gap: UiParts.HalfGap);
     }
 
     void ShowPreview()

@@ -90,13 +90,13 @@ public sealed class TimelineCanvas : FrameworkElement
     // ---- 캔버스 본체 ----
     private readonly TimelineModel tl;
     private readonly List<string> scenes;
-    private readonly Action<(string Key, TimelineModel.Block)?> onSelect;
+    private readonly Action<(string Track, TimelineModel.Block Block)?> onSelect;
 
-    public (string Key, TimelineModel.Block)? Sel;
+    public (string Track, TimelineModel.Block Block)? Sel;
     private (string Mode, double Px, double S, double E)? drag;
 
     public TimelineCanvas(TimelineModel tl, List<string> scenes,
-                          Action<(string Key, TimelineModel.Block)?> onSelect)
+                          Action<(string Track, TimelineModel.Block Block)?> onSelect)
     {
         this.tl = tl; this.scenes = scenes; this.onSelect = onSelect;
         MinHeight = 4 + RulerH + AudioH + (TrackH + TrackGap) * TimelineModel.Tracks.Length + 4;
@@ -219,7 +219,7 @@ public sealed class TimelineCanvas : FrameworkElement
         }
     }
 
-    public void Select(string? key, TimelineModel.Block? b)
+    public void Select(string? key, TimelineModel.Block? b = null)
     {
         Sel = b == null ? null : (key!, b);
         onSelect(Sel);

@@ -137,7 +137,7 @@ public static class UiParts
     }
 
     /// <summary>손 모양 커서와 왼쪽 클릭을 붙인다.</summary>
-    public static T Clicky<T>(T el, Action a) where T : FrameworkElement
+    public static T Clicky<T>(this T el, Action a) where T : FrameworkElement
     {
         el.Cursor = Cursors.Hand;
         el.MouseLeftButtonUp += (_, e) =>
@@ -373,4 +373,10 @@ public static class UiParts
         if (s.StartsWith(">>") || s.StartsWith("<<")) return "log_muted";
         return "log_text";
     }
+}
+
+/// <summary>panel.Add(el, gap: …) 꼴의 호출 — UiParts.Add 로 넘긴다.</summary>
+public static class PanelAdd
+{
+    public static T Add<T>(this Panel p, T el, double? gap = null) where T : FrameworkElement => UiParts.Add(p, el, gap);
 }

@@ -18,6 +18,7 @@ public sealed class UiTheme
     static readonly JsonSerializerOptions Opt = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     public AppCfg App { get; set; } = new();
+    public UpdateCfg Update { get; set; } = new();
     public Dictionary<string, string> Features { get; set; } = new();
     public WindowCfg Window { get; set; } = new();
     public Dictionary<string, Dictionary<string, string>> Themes { get; set; } = new();
@@ -76,6 +77,14 @@ public sealed class UiTheme
         public string ApiBase { get; set; } = "";
         public List<string> ApiBaseFallback { get; set; } = new();
         public bool BroadcastLogs { get; set; } = false;
+        /// <summary>api_base 다음에 api_base_fallback 을 차례로 — 파일에는 쓰지 않는다.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public List<string> ApiBases => [.. ApiBaseFallback.Prepend(ApiBase).Where(b => b != "")];
+    }
+
+    public sealed class UpdateCfg
+    {
+        public string VersionPattern { get; set; } = @"^\d+\.\d+\.\d+$";
     }
 
     public sealed class WindowCfg

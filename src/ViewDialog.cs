@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
-using T = NORVIVO.UiParts.T;
+using static NORVIVO.UiParts;
 
 namespace NORVIVO;
 

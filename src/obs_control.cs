@@ -13,6 +13,10 @@ namespace NORVIVO;
 /// <summary>OBS 가 응답하지 않을 때(창을 닫음 / 프로세스가 멈춤 / 소켓 죽음) 던진다.</summary>
 public sealed class ObsGoneException(string msg, Exception? inner = null) : Exception(msg, inner);
 
+/// <summary>OBS 가 요청을 받았지만 실패로 답했을 때 던진다 (<c>requestStatus</c>의 code·comment를 담는다).</summary>
+public sealed class ObsRequestFailedException(string type, JsonObject? status)
+    : Exception($"OBS 요청 실패: {type} ({(int?)status?["code"]} {(string?)status?["comment"]})");
+
 /// <summary>
 /// obs-websocket v5 연결. 핸드셰이크(<c>Hello→Identify(+authentication)→Identified</c>)와 요청/응답,
 /// <c>GetSourceScreenshot</c>을 <see cref="System.Net.WebSockets.ClientWebSocket"/>으로 직접 구현한다.
