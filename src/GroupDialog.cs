@@ -225,7 +225,7 @@ public sealed class GroupDialog
         var typeP = new StackPanel();
         var typeRow = UiParts.HBox([RuleDialog.WithPlaceholder(typed, UiParts.T.Label("group_type_ph")),
                                     UiParts.Btn(UiParts.T.Label("group_type_add"), "Primary", AddTyped)],
-                                   UiParts.HalfGap, align: 0);
+                                   UiParts.HalfGap, star: 0);
         typeP.Add(typeRow);
         typeP.Add(UiParts.Text(UiParts.T.Label("group_type_hint"), "Muted", true), UiParts.HalfGap);
         typePage = typeP;

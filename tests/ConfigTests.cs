@@ -2,6 +2,7 @@ using Xunit;
 
 namespace NORVIVO.Tests;
 
+[Collection("config")]
 public class ConfigTests
 {
     [Fact]
