@@ -24,10 +24,15 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
 
     private string Ts => Util.Ts(clock());
 
+    private static readonly Dictionary<string, string> Said = new()
+    {
+        ["scene"] = "장면 전환", ["scene_back"] = "장면 되돌림", ["yycam"] = "YYCam", ["keys"] = "단축키",
+    };
+
     private void Act(double now, string action, string target, string detail, string result)
     {
         record(new ActionRecord(Util.Ts(now), alert?.No.ToString() ?? "", action, target, detail, result));
-        log($"[{Ts}]   {action} {target}{(detail != "" ? " " + detail : "")} → {result}");
+        log($"[{Ts}]   {Said[action]}: {target}{(detail != "" ? " (" + detail + ")" : "")} → {result}");
     }
 
     public void OnStart(Alert? a, double now)
