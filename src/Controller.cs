@@ -29,9 +29,12 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         ["scene"] = "장면 전환", ["scene_back"] = "장면 되돌림", ["yycam"] = "YYCam", ["keys"] = "단축키",
     };
 
+    private void Record(double now, string action, string target, string detail, string result)
+        => record(new ActionRecord(Util.Ts(now), alert?.No.ToString() ?? "", action, target, detail, result));
+
     private void Act(double now, string action, string target, string detail, string result)
     {
-        record(new ActionRecord(Util.Ts(now), alert?.No.ToString() ?? "", action, target, detail, result));
+        Record(now, action, target, detail, result);
         log($"[{Ts}]   {Said[action]}: {target}{(detail != "" ? " (" + detail + ")" : "")} → {result}");
     }
 
@@ -65,9 +68,9 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         var list = cfg.DryRun ? media.ListSessions().Where(m => m.Playing).ToList() : media.PausePlaying();
         if (list.Count == 0) return;
         paused = list;
-        var names = string.Join(", ", list.Select(m => m.App + " " + m.Title));
+        var names = Names(list);
         log($"[{Ts}] 배경음악 일시정지: {names}{(cfg.DryRun ? " (시험 모드 — 멈추지 않음)" : "")}");
-        record(new ActionRecord(Util.Ts(now), alert?.No.ToString() ?? "", "pause", names, "", cfg.DryRun ? Dry : "성공"));
+        Record(now, "pause", names, "", cfg.DryRun ? Dry : "성공");
     }
 
     private void Resume(double now)
@@ -75,10 +78,12 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         if (paused == null) return;
         var list = cfg.DryRun ? paused : media.Resume(paused);
         paused = null;
-        var names = string.Join(", ", list.Select(m => m.App + " " + m.Title));
+        var names = Names(list);
         log($"[{Ts}] 배경음악 다시 재생: {names}");
-        record(new ActionRecord(Util.Ts(now), alert?.No.ToString() ?? "", "resume", names, "", cfg.DryRun ? Dry : "성공"));
+        Record(now, "resume", names, "", cfg.DryRun ? Dry : "성공");
     }
+
+    private static string Names(List<MediaInfo> list) => string.Join(", ", list.Select(m => m.App + " " + m.Title));
 
     private void Scene(double now, string name, string action = "scene")
     {
