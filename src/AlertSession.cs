@@ -42,7 +42,9 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
     {
         var evs = new List<E>();
         bool same = RgbaImage.SameBytes(last?.Px, img.Px);
-        last = new RgbaImage(img.W, img.H, (byte[])img.Px.Clone());
+        // 같은 크기면 앞 화면 버퍼를 다시 쓴다 — 매 장 새로 잡지 않는다.
+        if (last != null && last.W == img.W && last.H == img.H) Buffer.BlockCopy(img.Px, 0, last.Px, 0, img.Px.Length);
+        else last = new RgbaImage(img.W, img.H, (byte[])img.Px.Clone());
         bool shown = img.OpaqueRatio() >= MinOpaque;
         if (Cur == null)
         {
