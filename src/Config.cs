@@ -207,7 +207,7 @@ public sealed class WallRule
     public int? Max { get; set; }                 // null = 그 이상
     public bool Caption { get; set; } = true;      // 글씨에 ▶ 배지。
     /// <summary>범위 글씨(표시용)。</summary>
-    public string Label => Max is int hi && hi != Min ? $"{Min}~{Max}개" : Max.HasValue ? $"{Min}개" : $"{Min}개 이상";
+    public string Label => ConfigStore.CountText(Min, Max);
 }
 /// <summary>이름별 설정 분리판 하나.</summary>
 public sealed class ProfileCfg
@@ -242,7 +242,7 @@ public sealed class Rule
     public DeckRef? Deck { get; set; }
 
     /// <summary>표시용 이름. 이름이 없으면 건수 구간。</summary>
-    public string Label => string.IsNullOrEmpty(Name) ? (Max is int hi && hi != Min ? $"{Min}~{Max}개" : Max.HasValue ? $"{Min}개" : $"{Min}개 이상") : Name;
+    public string Label => string.IsNullOrEmpty(Name) ? ConfigStore.CountText(Min, Max) : Name;
     public string Text =>
         Label + " → " + (!string.IsNullOrEmpty(Scene) ? "장면 '" + Scene + "'" : "장면 그대로") +
         (!string.IsNullOrEmpty(Timeline) ? ", 타임라인 '" + Timeline + "'" : "") +

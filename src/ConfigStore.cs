@@ -26,7 +26,7 @@ public static class ConfigStore
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) { return []; }
     }
 
-    /// <summary>건수 글씨 — Rule.Label 과 같은 말.</summary>
+    /// <summary>건수 글씨 — Rule.Label·WallRule.Label 도 이것을 쓴다.</summary>
     public static string CountText(long min, long? max)
         => max is long hi && hi != min ? $"{min}~{max}개" : max.HasValue ? $"{min}개" : $"{min}개 이상";
 
