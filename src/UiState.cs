@@ -67,4 +67,7 @@ public sealed class UiState
 
     // text views kept as before, from backend; default preserves the waiting label
     public string Status = "waiting";
+
+    /// <summary>다음에 내보낼 상태의 바탕 — 얕은 사본이라 목록은 통째로 갈아 끼운다.</summary>
+    public UiState Copy() => (UiState)MemberwiseClone();
 }

@@ -1,0 +1,334 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.Json.Nodes;
+
+namespace NORVIVO;
+
+/// <summary>
+/// 메인 창 뒤의 감지 루프. OBS 가 준비되기를 기다려 연결하고, 알림 소스의 작은 스크린샷을 한 장씩
+/// AlertSession 에 넣어 Controller 로 연출한다 (ReplayCheck.Replay 가 녹화로 되풀이하는 그 순서).
+/// 위젯·채팅 읽기, 시그벽꾸·입장영상·두산선물도 여기서 잇는다. 창에는 UiState 를 통째로 새로 만들어
+/// 내보내고(Published), UI 이벤트 check·widget·source·alert 를 Event 로 알린다.
+/// 창의 명령(Command)은 큐에 넣어 루프 스레드에서 처리한다 — OBS 연결은 한 스레드에서만 쓴다.
+/// </summary>
+public sealed class Runner(Action<string> log)
+{
+    const double FrameEvery = 0.1;   // 스크린샷 간격 (초)
+    const double StateEvery = 1.0;   // OBS·YYCam·스트림덱·시그벽 상태를 다시 보는 간격 (초)
+    const double TestLen = 10;       // 수동 시험 한 번의 길이 (초)
+
+    public event Action<UiState>? Published;
+    public event Action<string, object>? Event;
+
+    /// <summary>마지막으로 내보낸 상태. 내보낸 뒤에는 고치지 않는다.</summary>
+    public UiState St { get; private set; } = new();
+
+    readonly LoopState s = new();
+    readonly ConcurrentQueue<string> commands = new();
+    readonly ConcurrentQueue<GiftRuns.Event> runs = new();
+    volatile Config cfg = Config.Load();
+    volatile bool ready;
+    Thread? thread;
+
+    ObsConnection? obs;
+    /// <summary>지금 OBS 연결의 요청 함수 (EnvCheck 의 점검이 쓰는 꼴). 연결이 없으면 null.</summary>
+    internal Func<string, JsonObject, JsonObject>? Request;
+    AlertSession? session;
+    Controller? ctl;
+    LiveAudio? audio;
+    WidgetReader? widget;
+    ChatReader? chat;
+    string source = "";
+    string? scene;
+    double nextState;
+
+    /// <summary>숨은 브라우저는 창의 스레드(지금 스레드)에 만들고, 루프는 제 스레드에서 돈다.</summary>
+    public void Start()
+    {
+        WidgetBrowser.Start(log);
+        thread = new Thread(Loop) { IsBackground = true, Name = "Runner" };
+        thread.Start();
+    }
+
+    public void Stop()
+    {
+        s.Exiting = true;
+        thread?.Join(3000);
+    }
+
+    public void Command(string cmd) => commands.Enqueue(cmd);
+
+    /// <summary>설정이 바뀌었으니 다시 읽는다 (다음 연결부터 규칙·소스가 새 값을 따른다).</summary>
+    public void Reload() => cfg = Config.Load();
+
+    /// <summary>지금 상태를 베껴 고친 뒤 새 상태로 내보낸다.</summary>
+    internal void Publish(Action<UiState> edit)
+    {
+        var next = St.Copy();
+        edit(next);
+        St = next;
+        Published?.Invoke(next);
+    }
+
+    void Tell(string kind, object data) => Event?.Invoke(kind, data);
+
+    /// <summary>끝난 알림 — UI 이벤트 alert 와 최근 알림 목록.</summary>
+    internal void Finished(Alert a)
+    {
+        var (nick, count) = a.Donor ?? ("?", "?");
+        var info = new AlertInfo(Util.Ts(a.Start), nick, count, a.Rule);
+        s.ReactSeen = Util.Now();
+        widget?.Shown();
+        Publish(st => st.Recent = [.. st.Recent.Append(info).TakeLast(UiParts.T.Window.RecentCount)]);
+        Tell("alert", info);
+    }
+
+    void Loop()
+    {
+        var status = ObsSetup.Ensure(log, () => ready = true);
+        if (status == "restart_needed") Publish(st => st.ObsRestart = true);
+        Launcher.AutoLaunch(cfg, log);
+        while (!s.Exiting)
+        {
+            try
+            {
+                RunCommands();
+                if (obs == null && ready) Connect();
+                if (obs == null) { Waiting(); Thread.Sleep(1000); continue; }
+                Step(Util.Now());
+            }
+            catch (ObsGoneException e)
+            {
+                log($"[{Util.Ts(Util.Now())}] ⚠ OBS 연결이 끊겼습니다 ({e.Message}) — 다시 연결을 기다립니다");
+                Disconnect();
+                ready = false;
+            }
+            catch (Exception e)
+            {
+                log($"[{Util.Ts(Util.Now())}] ⚠ 감지 루프 오류: {e.GetType().Name}: {e.Message}");
+                Thread.Sleep(1000);
+            }
+            Thread.Sleep(TimeSpan.FromSeconds(FrameEvery));
+        }
+        OnEnd("exit", Util.Now());
+        Disconnect();
+    }
+
+    /// <summary>OBS 를 기다리는 동안 — 실행 여부·세이프 모드·송출 중인지.</summary>
+    void Waiting()
+    {
+        bool running = ObsSetup.ObsRunning();
+        bool safe = ObsSetup.SafeModeNow(running), live = ObsSetup.ObsLive(running);
+        // 끊긴 뒤 다시 열렸는지는 여기서 본다 — ObsSetup.Ensure 의 준비 알림은 처음 한 번뿐이다.
+        if (running && !ready)
+            try { ready = ObsSetup.PortOpen((int)ObsConnection.LoadObsConfig()["server_port"]!, 300); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or NullReferenceException) { }
+        Publish(st => { st.Status = "waiting"; st.ObsRunning = running; st.ObsSafe = safe; st.ObsLive = live; });
+    }
+
+    void Connect()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Util.DataDir, "recordings")).FullName;
+        var stamp = DateTime.Now.ToString("HHmmss");
+        obs = new ObsConnection(Path.Combine(dir, $"obs_ws_{stamp}.jsonl"));
+        Request = (type, data) => obs.Request(type, data, "check").Item3;
+        obs.EventHandlers.Add(OnObsEvent);
+        var c = cfg;
+        var version = (string?)obs.Request("GetVersion").Item3["responseData"]?["obsVersion"] ?? "";
+        log($"[{Util.Ts(Util.Now())}] ✔ OBS {version} 연결됨");
+        source = EnvCheck.ResolveAlertSource(obs, c.AlertSource, log);
+        EnvCheck.CheckObs(obs, c, log);
+        EnvCheck.FillRuleScenes(obs, c, source, log);
+        scene = obs.CurrentScene();
+        var scenes = (obs.Request("GetSceneList").Item3["responseData"]?["scenes"] as JsonArray ?? [])
+            .Select(x => (string?)x?["sceneName"] ?? "").Where(n => n != "").Reverse().ToList();
+
+        var widgets = WidgetReader.FindWidgets(obs);
+        var alertUrl = (string?)Request("GetInputSettings", new JsonObject { ["inputName"] = source })["responseData"]?["inputSettings"]?["url"];
+        if (EnvCheck.WidgetKind(alertUrl ?? "") != "alert") alertUrl = widgets["alert"].Select(w => w.Url).FirstOrDefault();
+        ChatReader.AlertUrl = alertUrl;
+        ChatReader.ChatUrl = widgets["chat"].Select(w => w.Url).FirstOrDefault();
+        if (alertUrl != null)
+        {
+            widget = new WidgetReader(alertUrl, Path.Combine(dir, $"widget_{stamp}.jsonl"), log);
+            widget.OnGift = (d, offset) => chat?.AddGift(d, alertUrl, offset);
+            widget.Start();
+            var entrance = Entrance.Get(log);
+            entrance.Busy = () => s.EntBusy;
+            entrance.React = () => s.EntReact;
+            chat = new ChatReader(ChatReader.HeartUrl()!, widget.Write, OnSpon, log,
+                onFan: entrance.OnFan, onBj: entrance.SetBj, onRun: runs.Enqueue).Start();
+        }
+
+        audio = new LiveAudio(c.AlertAudioProcess, null, log);
+        session = new AlertSession(big => widget != null ? widget.ReadForOcr(WinOcr.ReadAlertText, big) : WinOcr.ReadAlertText(big),
+            Finished, () => widget?.ReadDom());
+        double thr = c.SoundThreshold;
+        session.Det.Loud = (a, b) => AlertRules.LoudIn(audio.Peaks(a, b), thr);
+        ctl = new Controller(c, new ObsScenes(obs), audio, new WindowsMedia(), log, _ => { }, Util.Now,
+            p => s.Playing = p, cnt => widget?.SoundLenFor(cnt));
+        s.ScenesDirty = false;
+        s.TiersRead = false;
+        s.WidgetOn = null;
+        bool sourceOk = Request("GetInputSettings", new JsonObject { ["inputName"] = source })["requestStatus"]?["result"]?.GetValue<bool>() == true;
+        Publish(st => { st.Status = s.Paused ? "paused" : "detecting"; st.ObsVersion = version; st.ObsRunning = true; st.ObsSafe = false;
+                        st.ObsRestart = false; st.Scenes = scenes; st.Source = sourceOk; });
+        Tell("source", sourceOk);
+    }
+
+    void Disconnect()
+    {
+        chat?.Dispose(); chat = null;
+        widget?.Dispose(); widget = null;
+        audio?.Dispose(); audio = null;
+        obs?.Dispose(); obs = null;
+        Request = null; session = null; ctl = null;
+        Publish(st => { st.Status = "waiting"; st.Playing = null; });
+    }
+
+    void OnObsEvent(string type, JsonObject data)
+    {
+        if (type == "CurrentProgramSceneChanged") scene = (string?)data["sceneName"];
+        else if (type == "InputActiveStateChanged" && (string?)data["inputName"] == source) s.Active = data["videoActive"]?.GetValue<bool>() == true;
+        else if (type is "SceneListChanged" or "SceneNameChanged") s.ScenesDirty = true;
+    }
+
+    /// <summary>루프 한 바퀴 — ReplayCheck.Replay 와 같은 순서: 화면 → 시작·끝 → 큰 캡처로 글자 → 후원자 → 연출.</summary>
+    void Step(double now)
+    {
+        if (now >= nextState) { nextState = now + StateEvery; State(now); }
+        if (s.Bratetec != null && s.Bratetec.Poll(now)) { s.Bratetec.Stop(now); s.Bratetec = null; }
+        while (runs.TryDequeue(out var e)) OnRun(e, now);
+        if (s.TestUntil is { } until && now >= until) { s.TestUntil = null; s.Test = null; s.Lock = null; ctl!.OnEnd("수동 시험 끝", now); }
+        if (!Equals(St.Playing, s.Playing)) Publish(st => st.Playing = s.Playing);
+        if (s.Paused || !s.Active || s.TestUntil != null) return;
+        var (_, _, img) = obs!.Screenshot(source, 200, 150);
+        foreach (var ev in session!.Frame(now, img))
+        {
+            if (ev.Kind == "start") { s.ReactAt = now; ctl!.OnStart(session.Cur, now); }
+            if (ev.Kind == "end") ctl!.OnEnd(ev.Reason, now);
+        }
+        var due = session.DueJobs(now).OrderBy(j => j.Due).ToList();
+        if (due.Count > 0) session.OcrResult(due[0], obs.Screenshot(source).Item3, now, widget?.ReadBy == "위젯" ? "위젯" : "");
+        foreach (var x in session.Tick(now)) ctl!.OnAssigned(x, now);
+        ctl!.Poll(session.Cur, now);
+        s.EntReact = session.Cur != null;
+        s.EntBusy = Entrance.IsBusy(s.EntReact, widget?.Waiting() == true, now, s.ReactAt, s.ReactSeen);
+    }
+
+    /// <summary>1초마다 — 송출·위젯·YYCam·스트림덱·시그벽 상태를 새로 내보낸다.</summary>
+    void State(double now)
+    {
+        var r = Request!;
+        if ((string?)r("GetSourceActive", new JsonObject { ["sourceName"] = source })["responseData"]?["videoActive"]?.ToString() is { } act)
+            s.Active = act == "true";
+        bool live = r("GetStreamStatus", new JsonObject())["responseData"]?["outputActive"]?.GetValue<bool>() == true;
+        if (s.SeenStream && live != s.Streaming)
+        {
+            log($"[{Util.Ts(now)}] " + (live ? "● 방송 시작" : "○ 방송 중지"));
+            if (live) Entrance.Get(log).NewBroadcast();
+        }
+        s.Streaming = live; s.SeenStream = true;
+        bool? widgetOn = widget?.Connected;
+        if (widgetOn != s.WidgetOn) { s.WidgetOn = widgetOn; Tell("widget", widgetOn ?? false); }
+        List<Tier>? tiers = null;
+        if (widgetOn == true && !s.TiersRead) { tiers = widget!.ReadTiers(); s.TiersRead = tiers != null; }
+        List<string>? scenes = null;
+        if (s.ScenesDirty)
+        {
+            s.ScenesDirty = false;
+            scenes = (r("GetSceneList", new JsonObject())["responseData"]?["scenes"] as JsonArray ?? [])
+                .Select(x => (string?)x?["sceneName"] ?? "").Where(n => n != "").Reverse().ToList();
+        }
+        var yy = YYCam.Status();
+        var deck = StreamDeck.Status();
+        int wall = SigWall.CardCount();
+        int? sigs = SigWall.SigCount();
+        Publish(st =>
+        {
+            st.Status = s.Paused ? "paused" : "detecting";
+            st.Widget = widgetOn; st.Active = s.Active; st.Streaming = s.Streaming; st.ObsLive = s.Streaming;
+            st.YYCam = yy; st.Deck = deck; st.Wall = wall; st.WallSigs = sigs;
+            st.Lock = s.Lock; st.Playing = s.Playing;
+            if (tiers != null) st.Tiers = tiers;
+            if (scenes != null) st.Scenes = scenes;
+        });
+    }
+
+    /// <summary>채팅 위젯의 후원 — 시그벽꾸 카드.</summary>
+    void OnSpon(string nick, long coin, string url)
+    {
+        var c = cfg;
+        SigWall.Get(log).Add(nick, coin, url, c.MainScene ?? scene ?? "", EnvCheck.RuleScenes(c));
+    }
+
+    /// <summary>두산선물 구간이 끝나면 맞는 규칙의 음원을 튼다.</summary>
+    void OnRun(GiftRuns.Event e, double now)
+    {
+        if (e.Phase != "end" || s.Bratetec != null) return;
+        if (Bratetec.Match(Bratetec.Rules(), e.First, e.Last) is not { } rule) return;
+        log($"[{Util.Ts(now)}] ◆ 두산 규칙 「{rule.Name}」 — {e.Nick} {e.First}~{e.Last}");
+        if (!string.IsNullOrEmpty(rule.Scene) && !cfg.DryRun) obs!.SetScene(rule.Scene);
+        s.Bratetec = new Bratetec.Play(obs!, log, rule.Sound, now, cfg.DryRun);
+    }
+
+    void OnEnd(string reason, double now)
+    {
+        try { ctl?.OnEnd(reason, now); }
+        catch (Exception e) { log($"[{Util.Ts(now)}] ⚠ 연출 정리 중 오류: {e.Message}"); }
+    }
+
+    /// <summary>창이 보낸 명령을 처리한다 (루프 스레드).</summary>
+    internal void RunCommands()
+    {
+        while (commands.TryDequeue(out var cmd))
+        {
+            double now = Util.Now();
+            var parts = cmd.Split(' ', 2);
+            switch (parts[0])
+            {
+                case "check":
+                    var items = new List<EnvCheck.CheckItem>();
+                    if (Request is { } r) EnvCheck.CheckObs(r, cfg, log, items);
+                    else items.Add(new(UiParts.T.Label("need_obs_check"), "launch_obs"));
+                    Tell("check", items);
+                    break;
+                case "launch_obs":
+                    Task.Run(() => Launcher.LaunchObs(log));
+                    break;
+                case "restart_obs":
+                    Task.Run(() => Launcher.RestartObs(log));
+                    break;
+                case "reset":
+                    log($"[{Util.Ts(now)}] ↺ 감지를 처음부터 다시 시작합니다");
+                    OnEnd("reset", now);
+                    if (obs != null) Disconnect();
+                    break;
+                case "pause":
+                    s.Paused = true;
+                    OnEnd("일시정지", now);
+                    log($"[{Util.Ts(now)}] ■ 감지 일시정지");
+                    Publish(st => st.Status = obs != null ? "paused" : st.Status);
+                    break;
+                case "resume":
+                    s.Paused = false;
+                    log($"[{Util.Ts(now)}] ▶ 감지 다시 시작");
+                    Publish(st => st.Status = obs != null ? "detecting" : st.Status);
+                    break;
+                case "test" when ctl != null && parts.Length > 1:
+                    var a = new Alert { No = 0, Start = now, StartReason = "test", Donor = ("수동 시험", parts[1]), DonorSource = "수동 시험" };
+                    log($"[{Util.Ts(now)}] ▷ 수동 시험: 하트 {parts[1]}개");
+                    OnEnd("수동 시험", now);
+                    ctl.OnStart(a, now);
+                    ctl.OnAssigned(new AlertSession.X(a, "수동 시험", parts[1]), now);
+                    s.TestUntil = now + TestLen;
+                    s.Test = s.Playing;
+                    s.Lock = "수동 시험";
+                    break;
+                case "test":
+                    log($"[{Util.Ts(now)}] ⚠ OBS에 연결되어야 수동 시험을 할 수 있습니다");
+                    break;
+            }
+        }
+    }
+}
