@@ -58,8 +58,9 @@ public sealed class Runner(Action<string> log)
 
     public void Command(string cmd) => commands.Enqueue(cmd);
 
-    /// <summary>설정이 바뀌었으니 다시 읽는다 (다음 연결부터 규칙·소스가 새 값을 따른다).</summary>
-    public void Reload() => cfg = Config.Load();
+    /// <summary>설정이 바뀌었으니 다시 읽는다. 연출기는 지금 알림이 끝난 뒤 새 설정으로 바꾸고, 알림 소스는 다음 연결부터 따른다.</summary>
+    public void Reload() { cfg = Config.Load(); rebuild = true; }
+    volatile bool rebuild;
 
     /// <summary>지금 상태를 베껴 고친 뒤 새 상태로 내보낸다.</summary>
     internal void Publish(Action<UiState> edit)
@@ -72,6 +73,9 @@ public sealed class Runner(Action<string> log)
 
     void Tell(string kind, object data) => Event?.Invoke(kind, data);
 
+    /// <summary>UiState.Status — OBS 연결 전 waiting, 연결되면 detecting, 멈춰 두면 paused.</summary>
+    string Status() => Request == null ? "waiting" : s.Paused ? "paused" : "detecting";
+
     /// <summary>끝난 알림 — UI 이벤트 alert 와 최근 알림 목록.</summary>
     internal void Finished(Alert a)
     {
@@ -79,7 +83,7 @@ public sealed class Runner(Action<string> log)
         var info = new AlertInfo(Util.Ts(a.Start), nick, count, a.Rule);
         s.ReactSeen = Util.Now();
         widget?.Shown();
-        Publish(st => st.Recent = [.. st.Recent.Append(info).TakeLast(UiParts.T.Window.RecentCount)]);
+        Publish(st => st.Recent = [.. st.Recent.Append(info).TakeLast(UiTheme.Current.Window.RecentCount)]);
         Tell("alert", info);
     }
 
@@ -123,7 +127,7 @@ public sealed class Runner(Action<string> log)
         if (running && !ready)
             try { ready = ObsSetup.PortOpen((int)ObsConnection.LoadObsConfig()["server_port"]!, 300); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or NullReferenceException) { }
-        Publish(st => { st.Status = "waiting"; st.ObsRunning = running; st.ObsSafe = safe; st.ObsLive = live; });
+        Publish(st => { st.Status = Status(); st.ObsRunning = running; st.ObsSafe = safe; st.ObsLive = live; });
     }
 
     void Connect()
@@ -165,16 +169,18 @@ public sealed class Runner(Action<string> log)
             Finished, () => widget?.ReadDom());
         double thr = c.SoundThreshold;
         session.Det.Loud = (a, b) => AlertRules.LoudIn(audio.Peaks(a, b), thr);
-        ctl = new Controller(c, new ObsScenes(obs), audio, new WindowsMedia(), log, _ => { }, Util.Now,
-            p => s.Playing = p, cnt => widget?.SoundLenFor(cnt));
+        ctl = NewController();
         s.ScenesDirty = false;
         s.TiersRead = false;
         s.WidgetOn = null;
         bool sourceOk = Request("GetInputSettings", new JsonObject { ["inputName"] = source })["requestStatus"]?["result"]?.GetValue<bool>() == true;
-        Publish(st => { st.Status = s.Paused ? "paused" : "detecting"; st.ObsVersion = version; st.ObsRunning = true; st.ObsSafe = false;
+        Publish(st => { st.Status = Status(); st.ObsVersion = version; st.ObsRunning = true; st.ObsSafe = false;
                         st.ObsRestart = false; st.Scenes = scenes; st.Source = sourceOk; });
         Tell("source", sourceOk);
     }
+
+    Controller NewController() => new(cfg, new ObsScenes(obs!), audio!, new WindowsMedia(), log, _ => { }, Util.Now,
+        p => s.Playing = p, cnt => widget?.SoundLenFor(cnt));
 
     void Disconnect()
     {
@@ -183,7 +189,7 @@ public sealed class Runner(Action<string> log)
         audio?.Dispose(); audio = null;
         obs?.Dispose(); obs = null;
         Request = null; session = null; ctl = null;
-        Publish(st => { st.Status = "waiting"; st.Playing = null; });
+        Publish(st => { st.Status = Status(); st.Playing = null; });
     }
 
     void OnObsEvent(string type, JsonObject data)
@@ -200,6 +206,7 @@ public sealed class Runner(Action<string> log)
         if (s.Bratetec != null && s.Bratetec.Poll(now)) { s.Bratetec.Stop(now); s.Bratetec = null; }
         while (runs.TryDequeue(out var e)) OnRun(e, now);
         if (s.TestUntil is { } until && now >= until) { s.TestUntil = null; s.Test = null; s.Lock = null; ctl!.OnEnd("수동 시험 끝", now); }
+        if (rebuild && session!.Cur == null && s.TestUntil == null) { rebuild = false; ctl = NewController(); }
         if (!Equals(St.Playing, s.Playing)) Publish(st => st.Playing = s.Playing);
         if (s.Paused || !s.Active || s.TestUntil != null) return;
         var (_, _, img) = obs!.Screenshot(source, 200, 150);
@@ -246,7 +253,7 @@ public sealed class Runner(Action<string> log)
         int? sigs = SigWall.SigCount();
         Publish(st =>
         {
-            st.Status = s.Paused ? "paused" : "detecting";
+            st.Status = Status();
             st.Widget = widgetOn; st.Active = s.Active; st.Streaming = s.Streaming; st.ObsLive = s.Streaming;
             st.YYCam = yy; st.Deck = deck; st.Wall = wall; st.WallSigs = sigs;
             st.Lock = s.Lock; st.Playing = s.Playing;
@@ -290,7 +297,7 @@ public sealed class Runner(Action<string> log)
                 case "check":
                     var items = new List<EnvCheck.CheckItem>();
                     if (Request is { } r) EnvCheck.CheckObs(r, cfg, log, items);
-                    else items.Add(new(UiParts.T.Label("need_obs_check"), "launch_obs"));
+                    else items.Add(new(UiTheme.Current.Label("need_obs_check"), "launch_obs"));
                     Tell("check", items);
                     break;
                 case "launch_obs":
@@ -308,12 +315,12 @@ public sealed class Runner(Action<string> log)
                     s.Paused = true;
                     OnEnd("일시정지", now);
                     log($"[{Util.Ts(now)}] ■ 감지 일시정지");
-                    Publish(st => st.Status = obs != null ? "paused" : st.Status);
+                    Publish(st => st.Status = Status());
                     break;
                 case "resume":
                     s.Paused = false;
                     log($"[{Util.Ts(now)}] ▶ 감지 다시 시작");
-                    Publish(st => st.Status = obs != null ? "detecting" : st.Status);
+                    Publish(st => st.Status = Status());
                     break;
                 case "test" when ctl != null && parts.Length > 1:
                     var a = new Alert { No = 0, Start = now, StartReason = "test", Donor = ("수동 시험", parts[1]), DonorSource = "수동 시험" };
