@@ -198,6 +198,9 @@ public sealed class Account
 
     public void SendLog(JsonObject log) => Post("/v1/logs", log, auth: true);
 
+    /// <summary>새 버전 정보 — latest, min_supported, releases, notes (Updates 가 읽는 꼴).</summary>
+    public JsonObject Releases() => Get("/v1/releases");
+
     /// <summary>자동 업데이트 요청에 붙일 머리글.</summary>
     public IDictionary<string, string> UpdateHeaders()
         => token == null ? new Dictionary<string, string>() : new Dictionary<string, string> { ["Authorization"] = "Bearer " + token };

@@ -11,6 +11,11 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // 잡지 못한 오류는 오류 기록에 남긴다 (LogUpload 가 보고서로 보낸다).
+        DispatcherUnhandledException += (_, x) => Crash(x.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, x) => Crash(x.ExceptionObject);
+        TaskScheduler.UnobservedTaskException += (_, x) => Crash(x.Exception);
+        Account.Note = NORVIVO.MainWindow.Write;
         SingleInstance.WaitExit(e.Args);
         if (!SingleInstance.Acquire()) { Shutdown(); return; }
         var theme = ConfigStore.S(ConfigStore.LoadOrEmpty()["theme"]);
@@ -20,5 +25,15 @@ public partial class App : Application
         MainWindow = main;
         main.Show();
         if (!WizardWindow.IsDone()) main.ShowWizard();
+    }
+
+    static void Crash(object error)
+    {
+        try
+        {
+            var dir = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Util.DataDir, "results")).FullName;
+            System.IO.File.AppendAllText(System.IO.Path.Combine(dir, "csharp_app.log"), $"===== {DateTime.Now:yyyy-MM-dd HH:mm:ss} =====\n{error}\n");
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { }
     }
 }

@@ -27,6 +27,20 @@ public sealed class MainWindow : Window
     public static readonly string LogPath = Path.Combine(Util.DataDir, "logs", $"csharp_{DateTime.Now:yyyyMMdd_HHmmss}.log");
     static readonly object logLock = new();
 
+    /// <summary>기록 파일에만 한 줄 — 창이 뜨기 전(로그인 중)의 기록도 여기로.</summary>
+    public static void Write(string line)
+    {
+        lock (logLock)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
+                File.AppendAllText(LogPath, line + "\n");
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
     readonly (Border, TextBlock) obsPill = Pill(), widgetPill = Pill(), yyPill = Pill(), deckPill = Pill(), wallPill = Pill();
     readonly StackPanel now = new(), recent = new(), todo = new(), rules = new();
     readonly ListBox log = new() { BorderThickness = new Thickness(0), Background = System.Windows.Media.Brushes.Transparent };
@@ -101,12 +115,19 @@ public sealed class MainWindow : Window
         main.Children.Add(logCard);
 
         Runner.Published += _ => Dispatcher.BeginInvoke(Render);
-        Runner.Event += (kind, data) => Dispatcher.BeginInvoke(() => Wizard?.OnEvent(kind, data));
+        Runner.Event += (kind, data) => Dispatcher.BeginInvoke(() =>
+        {
+            if (kind == "update") Announce((JsonObject)data);
+            else Wizard?.OnEvent(kind, data);
+        });
+        Account.Note = Log;
+        SettingsSync.Log = Log;
+        Updates.BeforeRestart = () => { Runner.Stop(); Log($"[{Util.Ts(Util.Now())}] 앱 종료 (업데이트)"); };
         UiTheme.Changed += RenderRules;
         Closed += (_, _) => Exit();
         RenderRules();
         Render();
-        Loaded += (_, _) => Runner.Start();
+        Loaded += (_, _) => { Runner.Start(); Task.Run(Housekeeping); ShowChanges(); };
         // 상태가 그대로여도 할 일(위젯 기다린 시간)은 흘러간다.
         new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => RenderTodo(), Dispatcher).Start();
     }
@@ -134,20 +155,50 @@ public sealed class MainWindow : Window
             yield return B(T.Label("dev_title"), () => new DevDialog(this, () => Account.Current is { } a ? LogUpload.SendBroadcast(a, LogPath, true) : null).Run());
     }
 
+    /// <summary>시작 때 한 번 — 오래된 기록 정리, 바로가기 고치기, 시스템 점검, 지난 기록 보내기.</summary>
+    void Housekeeping()
+    {
+        try
+        {
+            Cleanup.CleanOldRecords(Log);
+            AppShortcuts.Fix(Log);
+            ObsShortcuts.Restore(Log);
+            ObsShortcuts.CheckRunning(Log);
+            EnvCheck.CheckSystem(Log);
+            if (Account.Current is { } acc)
+            {
+                LogUpload.SendProblemLogs(acc, LogPath);
+                LogUpload.SendBroadcastLogs(acc, LogPath);
+            }
+        }
+        catch (Exception e) { Log($"[{Util.Ts(Util.Now())}] ⚠ 시작 정리 중 오류: {e.GetType().Name}: {e.Message}"); }
+    }
+
+    /// <summary>새 버전으로 처음 켰으면 바뀐 점을 보여 준다.</summary>
+    void ShowChanges()
+    {
+        if (Updates.AfterUpdate() is not { } prev) return;
+        Task.Run(() =>
+        {
+            try { return Account.Current?.Releases(); }
+            catch (Exception e) when (e is OfflineException or ApiError) { return null; }
+        }).ContinueWith(t => Dispatcher.BeginInvoke(() => UpdateWindow.ShowChanges(this, t.Result, prev)));
+    }
+
+    /// <summary>새 버전 알림 — 한 번 보여 주면 같은 버전은 다시 알리지 않는다. 방송 중에는 업데이트 단추를 끈다.</summary>
+    void Announce(JsonObject info)
+    {
+        if (!Updates.ShouldAnnounce(info)) return;
+        Updates.MarkAnnounced(info);
+        UpdateWindow.ShowUpdate(this, info, !St.Streaming, Log);
+    }
+
     // ───────────────── 기록 ─────────────────
 
     /// <summary>한 줄 기록 — 파일에 쓰고 창의 기록 칸에 색을 입혀 붙인다. 아무 스레드에서나 부른다.</summary>
     public void Log(string line)
     {
-        lock (logLock)
-        {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
-                File.AppendAllText(LogPath, line + "\n");
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        }
+        Write(line);
         Dispatcher.BeginInvoke(() =>
         {
             var t = new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap };

@@ -29,6 +29,8 @@ public sealed class Runner(Action<string> log)
     volatile Config cfg = Config.Load();
     volatile bool ready;
     Thread? thread;
+    Timer? updates;
+    readonly object publishLock = new();
 
     ObsConnection? obs;
     /// <summary>지금 OBS 연결의 요청 함수 (EnvCheck 의 점검이 쓰는 꼴). 연결이 없으면 null.</summary>
@@ -48,11 +50,13 @@ public sealed class Runner(Action<string> log)
         WidgetBrowser.Start(log);
         thread = new Thread(Loop) { IsBackground = true, Name = "Runner" };
         thread.Start();
+        updates = new Timer(_ => CheckUpdate(), null, TimeSpan.Zero, Updates.CheckEvery);
     }
 
     public void Stop()
     {
         s.Exiting = true;
+        updates?.Dispose();
         thread?.Join(3000);
     }
 
@@ -65,9 +69,14 @@ public sealed class Runner(Action<string> log)
     /// <summary>지금 상태를 베껴 고친 뒤 새 상태로 내보낸다.</summary>
     internal void Publish(Action<UiState> edit)
     {
-        var next = St.Copy();
-        edit(next);
-        St = next;
+        UiState next;
+        // 업데이트 확인은 제 스레드에서 내보내므로, 베끼고 바꿔 끼우는 사이에 다른 쪽이 끼어들지 못하게 한다.
+        lock (publishLock)
+        {
+            next = St.Copy();
+            edit(next);
+            St = next;
+        }
         Published?.Invoke(next);
     }
 
@@ -85,6 +94,26 @@ public sealed class Runner(Action<string> log)
         widget?.Shown();
         Publish(st => st.Recent = [.. st.Recent.Append(info).TakeLast(UiTheme.Current.Window.RecentCount)]);
         Tell("alert", info);
+    }
+
+    /// <summary>새 버전 확인 — 웹 서비스의 새 버전 정보를 받아 넘긴다.</summary>
+    void CheckUpdate()
+    {
+        try { Releases(Account.Current?.Releases(), null); }
+        catch (Exception e) when (e is OfflineException or ApiError) { Releases(null, Account.Why(e)); }
+    }
+
+    /// <summary>받은 새 버전 정보 — UiState.Update 에 싣고, 아직 알리지 않은 새 버전이면 UI 이벤트 update 로 알린다.</summary>
+    internal void Releases(JsonObject? info, string? error)
+    {
+        Publish(st => st.Update = new JsonObject
+        {
+            ["current"] = AppInfo.Version, ["latest"] = info != null ? Updates.Latest(info) : null,
+            ["updateAvailable"] = Updates.Newer(info), ["error"] = error,
+        });
+        if (!Updates.ShouldAnnounce(info)) return;
+        log($"[{Util.Ts(Util.Now())}] 새 버전 {Updates.Latest(info)}이 있습니다");
+        Tell("update", info!);
     }
 
     void Loop()
@@ -134,12 +163,13 @@ public sealed class Runner(Action<string> log)
     {
         var dir = Directory.CreateDirectory(Path.Combine(Util.DataDir, "recordings")).FullName;
         var stamp = DateTime.Now.ToString("HHmmss");
-        obs = new ObsConnection(Path.Combine(dir, $"obs_ws_{stamp}.jsonl"));
+        var record = Path.Combine(dir, $"obs_ws_{stamp}.jsonl");
+        obs = new ObsConnection(record);
         Request = (type, data) => obs.Request(type, data, "check").Item3;
         obs.EventHandlers.Add(OnObsEvent);
         var c = cfg;
         var version = (string?)obs.Request("GetVersion").Item3["responseData"]?["obsVersion"] ?? "";
-        log($"[{Util.Ts(Util.Now())}] ✔ OBS {version} 연결됨");
+        log($"[{Util.Ts(Util.Now())}] ✔ OBS {version} 연결됨 (기록: {record})");
         source = EnvCheck.ResolveAlertSource(obs, c.AlertSource, log);
         EnvCheck.CheckObs(obs, c, log);
         EnvCheck.FillRuleScenes(obs, c, source, log);

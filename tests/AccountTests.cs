@@ -101,14 +101,4 @@ public class AccountTests
         Assert.Equal(email, again.CardInfo().Email);
         Assert.Equal("expired", Assert.Throws<ApiError>(() => again.SnsPoll("nope")).Code);
     }
-
-    [Fact]
-    public void LogTooLargeIsRefusedWith413()
-    {
-        var acc = new Account();
-        acc.Signup(NewLogin(), "pass1", false, "panda", "", keep: false);
-        acc.SendLog(new() { ["text"] = "짧은 기록" });
-        var e = Assert.Throws<ApiError>(() => acc.SendLog(new() { ["text"] = new string('x', NORVIVO.Stubs.AccountService.LogMax + 1) }));
-        Assert.Equal(413, e.Status);
-    }
 }

@@ -39,6 +39,7 @@ static class TestRoot
         Service = new AccountService("http://127.0.0.1:" + FreePort()).Start();
         ui["app"]!["api_base"] = Dead;
         ui["app"]!["api_base_fallback"] = new JsonArray(Service.Base);
+        ui["app"]!["broadcast_logs"] = true;                         // 방송 기록 보내기 (LogUpload) 도 시험한다
         File.WriteAllText(Path.Combine(Dir, "shared", "ui.json"), ui.ToJsonString());
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", bin + Path.DirectorySeparatorChar);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Dir, "local")).FullName);

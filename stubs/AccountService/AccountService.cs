@@ -1,7 +1,7 @@
 // 대역(stand-in): 프로그램 자체 웹 서비스를 이 컴퓨터(127.0.0.1)에서 흉내 내는 작은 서버.
 // 계정은 메모리에만 둔다. 가입·로그인·저장된 로그인 이어 쓰기·로그아웃, SNS 시작·동의 화면·상태 묻기·
 // SNS 가입·연결·연결 끊기, 계정 정보(유료 요금제 없음), 기록 받기(너무 크면 413), 문의 목록·보내기,
-// 새 버전이 없는 업데이트 목록을 답한다. 실제 서비스가 아니다.
+// 새 버전 정보(처음에는 새 버전 없음)와 새 버전이 없는 업데이트 목록을 답한다. 실제 서비스가 아니다.
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -14,6 +14,8 @@ public sealed class AccountService
     public const int LogMax = 200_000;
     /// <summary>한 계정에 로그인할 수 있는 기기 수 (넘으면 device_locked).</summary>
     public const int Devices = 2;
+    /// <summary>새 버전 정보 (GET /v1/releases). 처음에는 알릴 새 버전이 없다.</summary>
+    public JsonObject Releases { get; set; } = new() { ["latest"] = "0.0.0", ["min_supported"] = "0.0.0", ["releases"] = new JsonArray(), ["notes"] = "" };
 
     sealed class User
     {
@@ -210,6 +212,9 @@ public sealed class AccountService
                 au.Logs++;
                 return new JsonObject();
             }
+            case ("GET", "/v1/releases"):
+                Auth(req);
+                return Releases.DeepClone().AsObject();
             case ("GET", "/v1/support"):
                 return new JsonObject { ["items"] = new JsonArray([.. Auth(req).Support.Select(x => (JsonNode)x.DeepClone())]) };
             case ("POST", "/v1/support"):
