@@ -24,6 +24,7 @@ public sealed class Runner(Action<string> log)
     public UiState St { get; private set; } = new();
 
     readonly LoopState s = new();
+    readonly ErrorLog errors = new(log);
     readonly ConcurrentQueue<string> commands = new();
     readonly ConcurrentQueue<GiftRuns.Event> runs = new();
     volatile Config cfg = Config.Load();
@@ -118,15 +119,21 @@ public sealed class Runner(Action<string> log)
 
     void Loop()
     {
-        var status = ObsSetup.Ensure(log, () => ready = true);
-        if (status == "restart_needed") Publish(st => st.ObsRestart = true);
-        Launcher.AutoLaunch(cfg, log);
+        try
+        {
+            var status = ObsSetup.Ensure(log, () => ready = true);
+            if (status == "restart_needed") Publish(st => st.ObsRestart = true);
+            Launcher.AutoLaunch(cfg, log);
+        }
+        catch (Exception e) { errors.Report("OBS 준비", e); }
         while (!s.Exiting)
         {
             try
             {
                 RunCommands();
-                if (obs == null && ready) Connect();
+                if (obs == null && ready)
+                    try { Connect(); }
+                    catch { Disconnect(); throw; }                   // 반쯤 이은 연결은 버리고 다음 바퀴에 다시
                 if (obs == null) { Waiting(); Thread.Sleep(1000); continue; }
                 Step(Util.Now());
             }
@@ -138,7 +145,7 @@ public sealed class Runner(Action<string> log)
             }
             catch (Exception e)
             {
-                log($"[{Util.Ts(Util.Now())}] ⚠ 감지 루프 오류: {e.GetType().Name}: {e.Message}");
+                errors.Report("감지 루프", e);
                 Thread.Sleep(1000);
             }
             Thread.Sleep(TimeSpan.FromSeconds(FrameEvery));
@@ -257,8 +264,8 @@ public sealed class Runner(Action<string> log)
     void State(double now)
     {
         var r = Request!;
-        if ((string?)r("GetSourceActive", new JsonObject { ["sourceName"] = source })["responseData"]?["videoActive"]?.ToString() is { } act)
-            s.Active = act == "true";
+        // 소스가 없거나 물을 수 없으면 보이지 않는 것으로 친다 — 스크린샷을 찍지 않는다.
+        s.Active = r("GetSourceActive", new JsonObject { ["sourceName"] = source })["responseData"]?["videoActive"]?.GetValue<bool>() == true;
         bool live = r("GetStreamStatus", new JsonObject())["responseData"]?["outputActive"]?.GetValue<bool>() == true;
         if (s.SeenStream && live != s.Streaming)
         {
