@@ -48,6 +48,7 @@ public sealed class MainWindow : Window
     readonly TextBox testCount = Field("101", "Count");
     readonly Button pause = Btn("■ 일시정지", "Small");
     double? widgetWaitSince;
+    GroupDialog? group;                                   // 열려 있는 그룹 창 — 다시 불러온 구간표·미리 듣기 파일을 받는다
 
     public MainWindow()
     {
@@ -118,6 +119,8 @@ public sealed class MainWindow : Window
         Runner.Event += (kind, data) => Dispatcher.BeginInvoke(() =>
         {
             if (kind == "update") Announce((JsonObject)data);
+            else if (kind == "tiers") group?.SetTiers((List<Tier>)data);
+            else if (kind == "preview" && data is ValueTuple<(int, int), string?> p) group?.OnPreview(p.Item1, p.Item2);
             else Wizard?.OnEvent(kind, data);
         });
         Account.Note = Log;
@@ -398,7 +401,11 @@ public sealed class MainWindow : Window
     void EditGroup(List<int> idx)
     {
         var list = saved.RulesJson();
-        if (new GroupDialog(this, list, idx, St.Scenes, St.Tiers ?? []).Run() is not { } r) return;
+        group = new GroupDialog(this, list, idx, St.Scenes, St.Tiers ?? [], () => Runner.Command("tiers"),
+                                preview: k => Runner.Command($"preview {k.Idx} {k.Slot}"));
+        var res = group.Run();
+        group = null;
+        if (res is not { } r) return;
         ConfigStore.ApplyGroup(list, idx, r.Action, r.Counts, r.Name, r.Scene, r.Yycam, r.Deck);
         SaveCfg();
     }

@@ -359,6 +359,21 @@ public sealed class Runner(Action<string> log)
                     log($"[{Util.Ts(now)}] ▶ 감지 다시 시작");
                     Publish(st => st.Status = Status());
                     break;
+                case "tiers":                                        // 그룹 창의 '다시 불러오기'
+                    var tiers = widget?.ReadTiers() ?? [];
+                    Publish(st => st.Tiers = tiers);
+                    Tell("tiers", tiers);
+                    break;
+                case "preview" when parts.Length > 1:                // 그룹 창의 미리 듣기 — 받는 데 오래 걸려 루프 밖에서
+                    var range = parts[1].Split(' ').Select(int.Parse).ToArray();
+                    var w = widget;
+                    Task.Run(() =>
+                    {
+                        string? path = null;
+                        w?.SaveSounds([(range[0], range[1])], (name, data) => path = Bratetec.PutPreview(name, data), true);
+                        Tell("preview", ((range[0], range[1]), path));
+                    });
+                    break;
                 case "test" when ctl != null && parts.Length > 1:
                     var a = new Alert { No = 0, Start = now, StartReason = "test", Donor = ("수동 시험", parts[1]), DonorSource = "수동 시험" };
                     log($"[{Util.Ts(now)}] ▷ 수동 시험: 하트 {parts[1]}개");
