@@ -217,16 +217,14 @@ public sealed class MainWindow : Window
     void Render()
     {
         var st = St;
-        SetPill(obsPill.Item1, obsPill.Item2, st.Status switch { "detecting" => "pill_ok", "paused" => "pill_warn", _ => st.ObsRunning == true ? "pill_warn" : "pill_off" });
-        obsPill.Item2.Text = st.Status switch { "detecting" => "OBS 연결됨", "paused" => "감지 일시정지", _ => st.ObsRunning == true ? "OBS 기다리는 중" : "OBS 꺼짐" };
-        SetPill(widgetPill.Item1, widgetPill.Item2, st.Widget == true ? "pill_ok" : st.Widget == false ? "pill_warn" : "pill_off");
-        widgetPill.Item2.Text = st.Widget == true ? "위젯 연동" : st.Widget == false ? "위젯 안 됨 (글자 인식)" : "위젯 -";
-        SetPill(yyPill.Item1, yyPill.Item2, st.YYCam is { Running: true } ? "pill_ok" : st.YYCam is { Installed: true } ? "pill_warn" : "pill_off");
-        yyPill.Item2.Text = st.YYCam is { Running: true } ? "YYCam 실행 중" : st.YYCam is { Installed: true } ? "YYCam 꺼짐" : "YYCam 없음";
-        SetPill(deckPill.Item1, deckPill.Item2, st.Deck is { Installed: true } ? "pill_ok" : "pill_off");
-        deckPill.Item2.Text = st.Deck is { } d ? $"스트림덱 버튼 {d.Buttons}개" : "스트림덱 -";
-        SetPill(wallPill.Item1, wallPill.Item2, st.Wall > 0 ? "pill_ok" : "pill_off");
-        wallPill.Item2.Text = $"시그벽 카드 {st.Wall}장" + (st.WallSigs is int n ? $" · 시그 {n}개" : "");
+        Status(obsPill, st.Status switch { "detecting" => "dot_on", "paused" => "dot_warn", _ => st.ObsRunning == true ? "dot_warn" : "dot_off" },
+               st.Status switch { "detecting" => "OBS 연결됨", "paused" => "감지 일시정지", _ => st.ObsRunning == true ? "OBS 기다리는 중" : "OBS 꺼짐" });
+        Status(widgetPill, st.Widget == true ? "dot_on" : st.Widget == false ? "dot_warn" : "dot_off",
+               st.Widget == true ? "위젯 연동" : st.Widget == false ? "위젯 안 됨 (글자 인식)" : "위젯 -");
+        Status(yyPill, st.YYCam is { Running: true } ? "dot_on" : st.YYCam is { Installed: true } ? "dot_warn" : "dot_off",
+               st.YYCam is { Running: true } ? "YYCam 실행 중" : st.YYCam is { Installed: true } ? "YYCam 꺼짐" : "YYCam 없음");
+        Status(deckPill, st.Deck is { Installed: true } ? "dot_on" : "dot_off", st.Deck is { } d ? $"스트림덱 버튼 {d.Buttons}개" : "스트림덱 -");
+        Status(wallPill, st.Wall > 0 ? "dot_on" : "dot_off", $"시그벽 카드 {st.Wall}장" + (st.WallSigs is int n ? $" · 시그 {n}개" : ""));
 
         now.Children.Clear();
         now.Add(CardTitle(st.Playing != null ? "지금 연출 중" : "지금", null, true));
@@ -253,6 +251,13 @@ public sealed class MainWindow : Window
             recent.Add(Text($"{a.Time[..8]}  {a.Nick}  하트 {a.Count}개" + (a.Rule != "" ? "  → 「" + a.Rule + "」" : ""), null, true));
         RenderTodo();
         if (Wizard != null) Wizard.Refresh();
+    }
+
+    /// <summary>상태 배지 하나 — 점 색(dot_on·dot_warn·dot_off)에 맞는 배지 색.</summary>
+    static void Status((Border, TextBlock) pill, string dot, string text)
+    {
+        SetPill(pill.Item1, pill.Item2, PillOf(dot));
+        pill.Item2.Text = text;
     }
 
     /// <summary>할 일 카드 — EnvCheck.TodoOf 가 고른 한 가지와 그 단추.</summary>
