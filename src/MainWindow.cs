@@ -103,15 +103,11 @@ public sealed class MainWindow : Window
         main.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
         Grid.SetColumn(main, 1);
         body.Children.Add(main);
-        var (rulesCard, rulesBody) = Card("연출 규칙", "rules");
-        rulesBody.Children.Add(new ScrollViewer { Content = rules, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 2000 });
-        main.Children.Add(rulesCard);
+        main.Children.Add(Fill(CardTitle("연출 규칙", "rules"), new ScrollViewer { Content = rules, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
         log.SetResourceReference(FontFamilyProperty, "F.Log");
         log.SetResourceReference(FontSizeProperty, "S.Log");
-        var logTitle = CardTitle("기록");
-        DockPanel.SetDock(logTitle, Dock.Top);
-        var logCard = new Border { Style = (Style)Application.Current.Resources["Card"], Margin = new Thickness(0, Gap, 0, 0),
-                                   Child = new DockPanel { Children = { logTitle, log } } };
+        var logCard = Fill(CardTitle("기록"), log);
+        logCard.Margin = new Thickness(0, Gap, 0, 0);
         Grid.SetRow(logCard, 1);
         main.Children.Add(logCard);
 
@@ -133,6 +129,14 @@ public sealed class MainWindow : Window
         Loaded += (_, _) => { Runner.Start(); Task.Run(Housekeeping); ShowChanges(); };
         // 상태가 그대로여도 할 일(위젯 기다린 시간)은 흘러간다.
         new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => RenderTodo(), Dispatcher).Start();
+    }
+
+    /// <summary>내용이 카드의 남은 높이를 채우는 카드 (스크롤하는 규칙·기록 칸).</summary>
+    static Border Fill(FrameworkElement title, FrameworkElement content)
+    {
+        DockPanel.SetDock(title, Dock.Top);
+        content.Margin = new Thickness(0, HalfGap, 0, 0);
+        return new Border { Style = (Style)Application.Current.Resources["Card"], Child = new DockPanel { Children = { title, content } } };
     }
 
     static Border Wrap(StackPanel inner, string? title)

@@ -181,11 +181,11 @@ public sealed class Runner(Action<string> log)
         EnvCheck.CheckObs(obs, c, log);
         EnvCheck.FillRuleScenes(obs, c, source, log);
         scene = obs.CurrentScene();
-        var scenes = (obs.Request("GetSceneList").Item3["responseData"]?["scenes"] as JsonArray ?? [])
-            .Select(x => (string?)x?["sceneName"] ?? "").Where(n => n != "").Reverse().ToList();
+        var scenes = Scenes();
 
         var widgets = WidgetReader.FindWidgets(obs);
-        var alertUrl = (string?)Request("GetInputSettings", new JsonObject { ["inputName"] = source })["responseData"]?["inputSettings"]?["url"];
+        var input = Request("GetInputSettings", new JsonObject { ["inputName"] = source });
+        var alertUrl = (string?)input["responseData"]?["inputSettings"]?["url"];
         if (EnvCheck.WidgetKind(alertUrl ?? "") != "alert") alertUrl = widgets["alert"].Select(w => w.Url).FirstOrDefault();
         ChatReader.AlertUrl = alertUrl;
         ChatReader.ChatUrl = widgets["chat"].Select(w => w.Url).FirstOrDefault();
@@ -210,11 +210,15 @@ public sealed class Runner(Action<string> log)
         s.ScenesDirty = false;
         s.TiersRead = false;
         s.WidgetOn = null;
-        bool sourceOk = Request("GetInputSettings", new JsonObject { ["inputName"] = source })["requestStatus"]?["result"]?.GetValue<bool>() == true;
+        bool sourceOk = input["requestStatus"]?["result"]?.GetValue<bool>() == true;
         Publish(st => { st.Status = Status(); st.ObsVersion = version; st.ObsRunning = true; st.ObsSafe = false;
                         st.ObsRestart = false; st.Scenes = scenes; st.Source = sourceOk; });
         Tell("source", sourceOk);
     }
+
+    /// <summary>OBS 장면 이름들 — OBS 가 아래에서 위로 주므로 뒤집어 OBS 화면의 순서로.</summary>
+    List<string> Scenes() => (Request!("GetSceneList", new JsonObject())["responseData"]?["scenes"] as JsonArray ?? [])
+        .Select(x => (string?)x?["sceneName"] ?? "").Where(n => n != "").Reverse().ToList();
 
     Controller NewController() => new(cfg, new ObsScenes(obs!), audio!, new WindowsMedia(), log, _ => { }, Util.Now,
         p => s.Playing = p, cnt => widget?.SoundLenFor(cnt));
@@ -281,8 +285,7 @@ public sealed class Runner(Action<string> log)
         if (s.ScenesDirty)
         {
             s.ScenesDirty = false;
-            scenes = (r("GetSceneList", new JsonObject())["responseData"]?["scenes"] as JsonArray ?? [])
-                .Select(x => (string?)x?["sceneName"] ?? "").Where(n => n != "").Reverse().ToList();
+            scenes = Scenes();
         }
         var yy = YYCam.Status();
         var deck = StreamDeck.Status();
