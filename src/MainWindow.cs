@@ -311,7 +311,9 @@ public sealed class MainWindow : Window
 
     // ───────────────── 설정 ─────────────────
 
-    public List<Rule> Rules() => saved.Rules();
+    /// <summary>고른 프로필의 규칙. 설정이 바뀔 때(Changed)만 다시 읽는다 — 할 일 카드가 1초마다 묻는다.</summary>
+    public List<Rule> Rules() => activeRules ??= saved.Rules();
+    List<Rule>? activeRules;
 
     /// <summary>설정에 apply 를 적용해 저장한다. 저장하지 못하면 null, 까닭은 LastSaveError.</summary>
     public int? ApplySettings(Func<JsonObject, int> apply)
@@ -332,6 +334,7 @@ public sealed class MainWindow : Window
 
     void Changed()
     {
+        activeRules = null;
         Runner.Reload();
         RenderRules();
         RenderTodo();
