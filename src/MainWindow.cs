@@ -404,7 +404,7 @@ public sealed class MainWindow : Window
         }
         if (list.Count == 0) rules.Add(Text("아직 규칙이 없습니다 — 규칙을 더해 후원마다 장면을 바꿔 보세요.", "Muted", true));
         var buttons = new List<FrameworkElement> { Btn(T.Label("rules_add"), "Primary", AddGroup) };
-        if (AppInfo.FeatureOn("deck")) buttons.Add(Btn(T.Label("deck_manage"), null, () => { if (new DeckDialog(this, St.Scenes).Run()) RenderRules(); }));
+        if (AppInfo.FeatureOn("deck")) buttons.Add(Btn(T.Label("deck_manage"), null, () => { if (new DeckDialog(this, St.Scenes).Run()) Changed(); }));
         rules.Add(HBox(buttons, HalfGap, buttons.Count), Gap);
     }
 

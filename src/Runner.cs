@@ -64,8 +64,11 @@ public sealed class Runner(Action<string> log)
     public void Command(string cmd) => commands.Enqueue(cmd);
 
     /// <summary>설정이 바뀌었으니 다시 읽는다. 연출기는 지금 알림이 끝난 뒤 새 설정으로 바꾸고, 알림 소스는 다음 연결부터 따른다.</summary>
-    public void Reload() { cfg = Config.Load(); rebuild = true; }
+    public void Reload() { cfg = Config.Load(); rebuild = true; deckDirty = true; }
     volatile bool rebuild;
+    /// <summary>스트림덱 상태는 보관함을 읽고(처음에는 프로필 폴더까지 훑고) 세므로, 시작과 설정·버튼이 바뀐 뒤에만 다시 본다.</summary>
+    volatile bool deckDirty = true;
+    StreamDeck.State? deck;
 
     /// <summary>지금 상태를 베껴 고친 뒤 새 상태로 내보낸다.</summary>
     internal void Publish(Action<UiState> edit)
@@ -288,7 +291,7 @@ public sealed class Runner(Action<string> log)
             scenes = Scenes();
         }
         var yy = YYCam.Status();
-        var deck = StreamDeck.Status();
+        if (deckDirty) { deckDirty = false; deck = StreamDeck.Status(); }
         int wall = SigWall.CardCount();
         int? sigs = SigWall.SigCount();
         Publish(st =>
