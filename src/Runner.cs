@@ -249,7 +249,7 @@ public sealed class Runner(Action<string> log)
         if (now >= nextState) { nextState = now + StateEvery; State(now); }
         if (s.Bratetec != null && s.Bratetec.Poll(now)) { s.Bratetec.Stop(now); s.Bratetec = null; }
         while (runs.TryDequeue(out var e)) OnRun(e, now);
-        if (s.TestUntil is { } until && now >= until) { s.TestUntil = null; s.Test = null; s.Lock = null; ctl!.OnEnd("수동 시험 끝", now); }
+        if (s.TestUntil is { } until && now >= until) { s.TestUntil = null; s.Lock = null; ctl!.OnEnd("수동 시험 끝", now); }
         if (rebuild && session!.Cur == null && s.TestUntil == null) { rebuild = false; ctl = NewController(); }
         if (!Equals(St.Playing, s.Playing)) Publish(st => st.Playing = s.Playing);
         if (s.Paused || !s.Active || s.TestUntil != null) return;
@@ -387,7 +387,6 @@ public sealed class Runner(Action<string> log)
                     ctl.OnStart(a, now);
                     ctl.OnAssigned(new AlertSession.X(a, "수동 시험", parts[1]), now);
                     s.TestUntil = now + TestLen;
-                    s.Test = s.Playing;
                     s.Lock = "수동 시험";
                     break;
                 case "test":
