@@ -26,7 +26,7 @@ public sealed class Runner(Action<string> log)
     readonly LoopState s = new();
     readonly ErrorLog errors = new(log);
     readonly ConcurrentQueue<string> commands = new();
-    readonly ConcurrentQueue<GiftRuns.Event> runs = new();
+    internal readonly ConcurrentQueue<GiftRuns.Event> runs = new();
     volatile Config cfg = Config.Load();
     volatile bool ready;
     Thread? thread;
@@ -43,11 +43,13 @@ public sealed class Runner(Action<string> log)
     ChatReader? chat;
     string source = "";
     string? scene;
+    string? bratetecBack;   // 두산 규칙이 장면을 바꿨으면 끝난 뒤 돌아갈 장면
     double nextState;
 
     /// <summary>숨은 브라우저는 창의 스레드(지금 스레드)에 만들고, 루프는 제 스레드에서 돈다.</summary>
     public void Start()
     {
+        Entrance.Get(log);                                   // 입장 영상의 기록도 이 실행의 기록으로 (먼저 부른 쪽의 것을 쓴다)
         WidgetBrowser.Start(log);
         thread = new Thread(Loop) { IsBackground = true, Name = "Runner" };
         thread.Start();
@@ -64,7 +66,9 @@ public sealed class Runner(Action<string> log)
     public void Command(string cmd) => commands.Enqueue(cmd);
 
     /// <summary>설정이 바뀌었으니 다시 읽는다. 연출기는 지금 알림이 끝난 뒤 새 설정으로 바꾸고, 알림 소스는 다음 연결부터 따른다.</summary>
-    public void Reload() { cfg = Config.Load(); rebuild = true; deckDirty = true; }
+    public void Reload() { cfg = Resolved(Config.Load()); rebuild = true; deckDirty = true; }
+    /// <summary>점검·연출기가 볼 알림 소스는 연결이 찾은 이름이다 (설정의 이름과 다를 수 있다).</summary>
+    Config Resolved(Config c) { if (source != "") c.AlertSource = source; return c; }
     volatile bool rebuild;
     /// <summary>스트림덱 상태는 보관함을 읽고(처음에는 프로필 폴더까지 훑고) 세므로, 시작과 설정·버튼이 바뀐 뒤에만 다시 본다.</summary>
     volatile bool deckDirty = true;
@@ -86,8 +90,8 @@ public sealed class Runner(Action<string> log)
 
     void Tell(string kind, object data) => Event?.Invoke(kind, data);
 
-    /// <summary>UiState.Status — OBS 연결 전 waiting, 연결되면 detecting, 멈춰 두면 paused.</summary>
-    string Status() => Request == null ? "waiting" : s.Paused ? "paused" : "detecting";
+    /// <summary>UiState.Status — 멈춰 두면 paused, 아니면 OBS 연결 전 waiting, 연결되면 detecting.</summary>
+    string Status() => s.Paused ? "paused" : Request == null ? "waiting" : "detecting";
 
     /// <summary>끝난 알림 — UI 이벤트 alert 와 최근 알림 목록.</summary>
     internal void Finished(Alert a)
@@ -169,7 +173,7 @@ public sealed class Runner(Action<string> log)
         Publish(st => { st.Status = Status(); st.ObsRunning = running; st.ObsSafe = safe; st.ObsLive = live; });
     }
 
-    void Connect()
+    internal void Connect()
     {
         var dir = Directory.CreateDirectory(Path.Combine(Util.DataDir, "recordings")).FullName;
         var stamp = DateTime.Now.ToString("HHmmss");
@@ -180,7 +184,8 @@ public sealed class Runner(Action<string> log)
         var c = cfg;
         var version = (string?)obs.Request("GetVersion").Item3["responseData"]?["obsVersion"] ?? "";
         log($"[{Util.Ts(Util.Now())}] ✔ OBS {version} 연결됨 (기록: {record})");
-        source = EnvCheck.ResolveAlertSource(obs, c.AlertSource, log);
+        source = EnvCheck.ResolveAlertSource(obs, Config.Load().AlertSource, log);    // 지난 연결이 찾은 이름이 아니라 설정의 이름에서
+        Resolved(c);
         EnvCheck.CheckObs(obs, c, log);
         EnvCheck.FillRuleScenes(obs, c, source, log);
         scene = obs.CurrentScene();
@@ -205,7 +210,7 @@ public sealed class Runner(Action<string> log)
         }
 
         audio = new LiveAudio(c.AlertAudioProcess, null, log);
-        session = new AlertSession(big => widget != null ? widget.ReadForOcr(WinOcr.ReadAlertText, big) : WinOcr.ReadAlertText(big),
+        session = new AlertSession(big => widget != null ? widget.ReadForOcr(WinOcr.ReadAlertText, big, session!.Cur?.Start) : WinOcr.ReadAlertText(big),
             Finished, () => widget?.ReadDom());
         double thr = c.SoundThreshold;
         session.Det.Loud = (a, b) => AlertRules.LoudIn(audio.Peaks(a, b), thr);
@@ -226,7 +231,7 @@ public sealed class Runner(Action<string> log)
     Controller NewController() => new(cfg, new ObsScenes(obs!), audio!, new WindowsMedia(), log, _ => { }, Util.Now,
         p => s.Playing = p, cnt => widget?.SoundLenFor(cnt));
 
-    void Disconnect()
+    internal void Disconnect()
     {
         chat?.Dispose(); chat = null;
         widget?.Dispose(); widget = null;
@@ -244,15 +249,20 @@ public sealed class Runner(Action<string> log)
     }
 
     /// <summary>루프 한 바퀴 — ReplayCheck.Replay 와 같은 순서: 화면 → 시작·끝 → 큰 캡처로 글자 → 후원자 → 연출.</summary>
-    void Step(double now)
+    internal void Step(double now)
     {
         if (now >= nextState) { nextState = now + StateEvery; State(now); }
-        if (s.Bratetec != null && s.Bratetec.Poll(now)) { s.Bratetec.Stop(now); s.Bratetec = null; }
+        if (s.Bratetec != null && s.Bratetec.Poll(now))
+        {
+            s.Bratetec.Stop(now); s.Bratetec = null;
+            if (bratetecBack != null) { obs!.SetScene(bratetecBack); bratetecBack = null; }
+        }
         while (runs.TryDequeue(out var e)) OnRun(e, now);
         if (s.TestUntil is { } until && now >= until) { s.TestUntil = null; s.Lock = null; ctl!.OnEnd("수동 시험 끝", now); }
         if (rebuild && session!.Cur == null && s.TestUntil == null) { rebuild = false; ctl = NewController(); }
         if (!Equals(St.Playing, s.Playing)) Publish(st => st.Playing = s.Playing);
-        if (s.Paused || !s.Active || s.TestUntil != null) return;
+        if (s.TestUntil != null) { ctl!.Poll(null, now); return; }   // 수동 시험은 감지 없이 연출 단계만 돈다
+        if (s.Paused || !s.Active) return;
         var (_, _, img) = obs!.Screenshot(source, 200, 150);
         foreach (var ev in session!.Frame(now, img))
         {
@@ -318,7 +328,7 @@ public sealed class Runner(Action<string> log)
         if (e.Phase != "end" || s.Bratetec != null) return;
         if (Bratetec.Match(Bratetec.Rules(), e.First, e.Last) is not { } rule) return;
         log($"[{Util.Ts(now)}] ◆ 두산 규칙 「{rule.Name}」 — {e.Nick} {e.First}~{e.Last}");
-        if (!string.IsNullOrEmpty(rule.Scene) && !cfg.DryRun) obs!.SetScene(rule.Scene);
+        if (!string.IsNullOrEmpty(rule.Scene) && !cfg.DryRun) { bratetecBack = obs!.CurrentScene(); obs.SetScene(rule.Scene); }
         s.Bratetec = new Bratetec.Play(obs!, log, rule.Sound, now, cfg.DryRun);
     }
 
@@ -340,7 +350,11 @@ public sealed class Runner(Action<string> log)
                 case "check":
                     var items = new List<EnvCheck.CheckItem>();
                     if (Request is { } r) EnvCheck.CheckObs(r, cfg, log, items);
-                    else items.Add(new(UiTheme.Current.Label("need_obs_check"), "launch_obs"));
+                    else
+                    {
+                        items.Add(new(UiTheme.Current.Label("need_obs_check"), "launch_obs"));
+                        log($"[{Util.Ts(now)}] ⚠ {items[0].Text}");
+                    }
                     Tell("check", items);
                     break;
                 case "launch_obs":

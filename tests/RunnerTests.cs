@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -10,22 +11,47 @@ public class RunnerTests
     /// <summary>모든 요청을 거절하는 OBS — 후원알림 소스가 없는 OBS 와 같다.</summary>
     static JsonObject Refuse(string type, JsonObject data) => new() { ["requestStatus"] = new JsonObject { ["result"] = false, ["code"] = 600 } };
 
-    static Runner New(List<(string, object)> events)
+    static Runner New(List<(string, object)> events, ConcurrentQueue<string>? log = null, FakeObs? obs = null, string more = "")
     {
-        File.WriteAllText(TestRoot.Shared("config.json"), """{ "alert_source": "후원알림" }""");
-        var r = new Runner(_ => { });
+        var cfg = JsonNode.Parse("{" + more + "}")!.AsObject();
+        cfg["alert_source"] = "후원알림";
+        cfg["dry_run"] = false;
+        cfg["obs_config_dir"] = obs?.Dir;
+        File.WriteAllText(TestRoot.Shared("config.json"), cfg.ToJsonString());
+        var r = new Runner(l => log?.Enqueue(l));
         r.Event += (k, d) => events.Add((k, d));
         return r;
     }
 
+    /// <summary>장면을 바꿀 수 있는 OBS. 후원알림 위젯은 설정의 이름('후원알림')이 아니라 '팬더 알림' 으로만 있다 (alertWidget 일 때).</summary>
+    static FakeObs Obs(bool alertWidget = false)
+    {
+        var obs = new FakeObs();
+        string scene = "메인";
+        obs.Answer = (type, d) =>
+        {
+            if (type == "SetCurrentProgramScene") scene = (string)d["sceneName"]!;
+            return type switch
+            {
+                "GetVersion" => new() { ["obsVersion"] = "30.2.0" },
+                "GetCurrentProgramScene" => new() { ["currentProgramSceneName"] = scene },
+                "GetInputList" when alertWidget => new() { ["inputs"] = new JsonArray(new JsonObject { ["inputName"] = "팬더 알림" }) },
+                "GetInputSettings" => alertWidget && (string?)d["inputName"] == "팬더 알림"
+                    ? new() { ["inputKind"] = "browser_source", ["inputSettings"] = new JsonObject { ["url"] = "https://pandahp.kr/alert/시험" } }
+                    : null,
+                _ => [],
+            };
+        };
+        return obs;
+    }
+
+    static List<string> Switched(FakeObs obs) =>
+        obs.Sent().Where(x => x.Type == "SetCurrentProgramScene").Select(x => (string)x.Data["sceneName"]!).ToList();
+
     [Fact]
-    public void PauseAndResumePublishANewStateWhileConnected()
+    public void PauseAndResumePublishANewState()
     {
         var r = New([]);
-        r.Command("pause");
-        r.RunCommands();
-        Assert.Equal("waiting", r.St.Status);                      // OBS 에 붙기 전에는 기다림 그대로
-        r.Request = Refuse;
         var before = r.St;
         UiState? got = null;
         r.Published += st => got = st;
@@ -33,8 +59,13 @@ public class RunnerTests
         r.RunCommands();
         Assert.Same(got, r.St);
         Assert.NotSame(before, r.St);
-        Assert.Equal("paused", r.St.Status);
+        Assert.Equal("paused", r.St.Status);                       // OBS 를 기다리는 동안에도 멈춤을 보인다
         Assert.Equal("waiting", before.Status);                    // 내보낸 상태는 고치지 않는다
+        r.Command("resume");
+        r.RunCommands();
+        Assert.Equal("waiting", r.St.Status);
+        r.Request = Refuse;
+        r.Command("pause");
         r.Command("resume");
         r.RunCommands();
         Assert.Equal("detecting", r.St.Status);
@@ -62,16 +93,78 @@ public class RunnerTests
     public void TheCheckCommandAnswersWithTheCheckItems()
     {
         var events = new List<(string, object)>();
-        var r = New(events);
+        var log = new ConcurrentQueue<string>();
+        var r = New(events, log);
         r.Command("check");
         r.RunCommands();
         var offline = Assert.Single((List<EnvCheck.CheckItem>)Assert.Single(events).Item2);
         Assert.Equal(UiTheme.Current.Label("need_obs_check"), offline.Text);
+        Assert.Contains(log, l => l.EndsWith(offline.Text));          // 창의 기록에도 남는다
         r.Request = Refuse;
         r.Command("check");
         r.RunCommands();
         var items = (List<EnvCheck.CheckItem>)events[^1].Item2;
         Assert.Equal("check", events[^1].Item1);
         Assert.Contains(items, x => x.Text.Contains("'후원알림'"));
+    }
+
+    [Fact]
+    public void TheChecksUseTheAlertSourceThatConnectFound()
+    {
+        using var obs = Obs(alertWidget: true);
+        var events = new List<(string, object)>();
+        var log = new ConcurrentQueue<string>();
+        var r = New(events, log, obs);
+        r.Connect();
+        try
+        {
+            Assert.Contains(log, l => l.Contains("'팬더 알림'을(를) 씁니다"));
+            Assert.DoesNotContain(log, l => l.Contains("('후원알림')"));
+            r.Reload();
+            r.Command("check");
+            r.RunCommands();
+            var items = (List<EnvCheck.CheckItem>)events[^1].Item2;
+            Assert.DoesNotContain(items, x => x.Text.Contains("'후원알림'"));
+        }
+        finally { r.Disconnect(); }
+    }
+
+    [Fact]
+    public void AManualTestPlaysTheRulesWholeTimelineAndGoesBack()
+    {
+        using var obs = Obs();
+        var r = New([], obs: obs, more: """
+            "profiles": [ { "name": "기본", "rules": [ { "min": 77, "max": 77, "scene": "축하", "timeline": "흐름" } ] } ],
+            "timelines": [ { "name": "흐름", "length": 6, "tracks": { "scene": [ { "start": 2, "end": 4, "value": "둘째" } ] } } ]
+            """);
+        r.Connect();
+        try
+        {
+            double now = Util.Now();
+            r.Command("test 77");
+            r.RunCommands();
+            r.Step(now + 3);
+            r.Step(now + 11);
+            Assert.Equal(["축하", "둘째", "메인"], Switched(obs));
+        }
+        finally { r.Disconnect(); }
+    }
+
+    [Fact]
+    public void ACountUpGiftRuleGoesBackToTheSceneItLeft()
+    {
+        using var obs = Obs();
+        var r = New([], obs: obs, more: """ "bratetec_rules": [ { "count": 5, "scene": "두산" } ] """);
+        r.Connect();
+        try
+        {
+            double now = Util.Now();
+            r.runs.Enqueue(new GiftRuns.Event("end", "bratetec", "닉", 1, 5, 5, 15, "1"));
+            r.Step(now);
+            Assert.Equal(["두산"], Switched(obs));
+            r.Step(now + Bratetec.NoSoundLen + 1);                     // 음원 없는 규칙은 10초 뒤 끝
+            Assert.Equal(["두산", "메인"], Switched(obs));
+        }
+        finally { r.Disconnect(); }
     }
 }
