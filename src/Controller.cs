@@ -21,12 +21,14 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
     private bool decided;          // 소리 판단을 마쳤는지
     private List<MediaInfo>? paused;
     private readonly List<(double Due, Action Run)> steps = [];
+    private (string Scene, JsonNode? Id, double X)? hidden;   // 스마트 숨김으로 화면 밖에 옮긴 알림 소스와 그 옛 x
 
     private string Ts => Util.Ts(clock());
 
     private static readonly Dictionary<string, string> Said = new()
     {
         ["scene"] = "장면 전환", ["scene_back"] = "장면 되돌림", ["yycam"] = "YYCam", ["keys"] = "단축키",
+        ["hide"] = "알림 숨김", ["show"] = "알림 다시 보임",
     };
 
     private void Record(double now, string action, string target, string detail, string result)
@@ -87,6 +89,9 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
 
     private void Scene(double now, string name, string action = "scene")
     {
+        var left = hidden?.Scene == name ? null : hidden;     // 떠나는 장면에서 숨긴 알림 소스
+        if (left != null) hidden = null;
+        if (hidden == null && cfg.AlertView is { On: true } v && v.Hide.Contains(name)) Hide(now, name);
         string result;
         if (cfg.DryRun) result = Dry;
         else
@@ -96,6 +101,44 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         }
         if (action == "scene") switched = true;
         Act(now, action, name, "", result);
+        if (left is { } l) Show(now, l);
+    }
+
+    /// <summary>스마트 숨김 — 장면으로 바꾸기 전에 그 장면의 알림 소스를 화면 밖(EnvCheck.AddAlertOffscreen 의 x)으로 옮긴다.
+    /// 감지는 소스가 켜져 있어야 하므로(AddAlertOffscreen 의 설명) 끄지 않고 옮기기만 한다.</summary>
+    private void Hide(double now, string scene)
+    {
+        string result = Dry;
+        if (!cfg.DryRun)
+            result = Try(() =>
+            {
+                var id = scenes.Req("GetSceneItemId", new JsonObject { ["sceneName"] = scene, ["sourceName"] = cfg.AlertSource })?["sceneItemId"];
+                var x = id == null ? null : scenes.Req("GetSceneItemTransform", Item(scene, id))?["sceneItemTransform"]?["positionX"];
+                if (x == null || !Move(scene, id!, EnvCheck.OffX)) return "실패 이 장면에서 옮기지 못함";
+                hidden = (scene, id, (double)x);
+                return "성공";
+            });
+        else hidden = (scene, null, 0);
+        Act(now, "hide", scene, cfg.AlertSource, result);
+    }
+
+    /// <summary>숨겼던 장면을 떠난 뒤 알림 소스를 옛 자리로 되돌린다.</summary>
+    private void Show(double now, (string Scene, JsonNode? Id, double X) h) =>
+        Act(now, "show", h.Scene, cfg.AlertSource, cfg.DryRun ? Dry : Try(() => Move(h.Scene, h.Id!, h.X) ? "성공" : "실패 옮기지 못함"));
+
+    private static JsonObject Item(string scene, JsonNode id) => new() { ["sceneName"] = scene, ["sceneItemId"] = id.DeepClone() };
+
+    private bool Move(string scene, JsonNode id, double x)
+    {
+        var d = Item(scene, id);
+        d["sceneItemTransform"] = new JsonObject { ["positionX"] = x };
+        return scenes.Req("SetSceneItemTransform", d) != null;
+    }
+
+    private static string Try(Func<string> run)
+    {
+        try { return run(); }
+        catch (Exception e) { return "실패 " + e.Message; }
     }
 
     private void Press(double now, string tag, string name)
@@ -145,8 +188,8 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
             foreach (var s in rule.Deck.Steps)
             {
                 if (s.Type == "delay") t += (s.Ms ?? 0) / 1000.0;
-                else if (s.Type == "scene" && s.Scene is { } sc) steps.Add((t, () => Scene(t, sc)));
-                else if (s.Type == "keys") foreach (var k in s.Keys ?? []) steps.Add((t, () => Keys(t, k)));
+                else if (s.Type == "scene" && s.Scene is { } sc) { double at = t; steps.Add((at, () => Scene(at, sc))); }
+                else if (s.Type == "keys") { double at = t; foreach (var k in s.Keys ?? []) steps.Add((at, () => Keys(at, k))); }
             }
         }
         if (!string.IsNullOrEmpty(rule.Timeline)) Timeline(now, rule.Timeline);

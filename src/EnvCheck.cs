@@ -19,7 +19,7 @@ public static class EnvCheck
     private const string WidgetHost = "pandahp.kr";                      // 후원알림 위젯 호스트
     private static readonly (int W, int H) TestedSize = (800, 600);     // 후원알림 위젯 권장 크기
     private const string SceneType = "OBS_SOURCE_TYPE_SCENE";           // 중첩 장면
-    private const double OffX = -10000;                                 // 화면 밖 위치
+    internal const double OffX = -10000;                                // 화면 밖 위치
     public const double TodoWidgetWait = 20;                            // 위젯이 멈춘 뒤 이 시간이 지나면 위젯 재생성 안내(todo_widget)
 
     private static int Report(string label, List<string> problems, Action<string> log)

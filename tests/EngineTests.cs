@@ -11,9 +11,21 @@ public class EngineTests
     {
         public string Scene = "메인";
         public List<string> Set = [];
+        /// <summary>장면 전환과 요청이 온 차례 — 알림 소스를 옮기는 요청은 "x=옮긴 자리".</summary>
+        public List<string> Calls = [];
+        public bool Refuse;                                          // 요청을 모두 거절 (그 장면에 알림 소스가 없다)
         public string CurrentScene() => Scene;
-        public bool SetScene(string name, out string error) { Set.Add(name); Scene = name; error = ""; return true; }
-        public JsonObject Req(string type, JsonObject data) => [];
+        public bool SetScene(string name, out string error) { Set.Add(name); Calls.Add(name); Scene = name; error = ""; return true; }
+        public JsonObject Req(string type, JsonObject data)
+        {
+            Calls.Add(type == "SetSceneItemTransform" ? $"x={data["sceneItemTransform"]!["positionX"]}" : type);
+            return Refuse ? null! : type switch
+            {
+                "GetSceneItemId" => new() { ["sceneItemId"] = 7 },
+                "GetSceneItemTransform" => new() { ["sceneItemTransform"] = new JsonObject { ["positionX"] = 100.0, ["positionY"] = 50.0 } },
+                _ => [],
+            };
+        }
     }
     sealed class Media : IMedia
     {
@@ -39,11 +51,12 @@ public class EngineTests
     sealed record Run(List<Alert> Alerts, List<ActionRecord> Actions, List<string> Log, Scenes Scenes, Media Media);
 
     /// <summary>0–1초 빈 화면, shows 동안 알림 화면(차례로), 뒤에 빈 화면. 0.1초마다 한 장, 큰 캡처는 읽을 차례마다.</summary>
-    static Run Drive(string text, string rulesJson, bool dry = false, double peak = 0.9, params (double From, double To, RgbaImage Img)[] shows)
+    static Run Drive(string text, string rulesJson, bool dry = false, double peak = 0.9, string more = "", Scenes? scenes = null,
+                     params (double From, double To, RgbaImage Img)[] shows)
     {
-        var cfg = Config.FromJson($$"""{ "dry_run": {{(dry ? "true" : "false")}}, "profiles": [ { "name": "기본", "rules": {{rulesJson}} } ] }""");
+        var cfg = Config.FromJson($$"""{ "dry_run": {{(dry ? "true" : "false")}}, "profiles": [ { "name": "기본", "rules": {{rulesJson}} } ] {{more}} }""");
         var alerts = new List<Alert>(); var actions = new List<ActionRecord>(); var log = new List<string>();
-        var scenes = new Scenes(); var media = new Media();
+        scenes ??= new Scenes(); var media = new Media();
         double now = 0;
         var session = new AlertSession(_ => [text], alerts.Add, () => null);
         var c = new Controller(cfg, scenes, new Audio(peak), media, log.Add, actions.Add, () => now, null, _ => null);
@@ -91,13 +104,50 @@ public class EngineTests
         Assert.Contains(r.Log, l => l.Contains("일반 알림(#1 닉/3) →"));
     }
 
+    const string SmartHide = """, "alert_view": { "on": true, "hide": ["축하"] }""";
+
+    [Fact]
+    public void SmartHideMovesTheAlertOffTheRuleSceneBeforeTheSwitchAndBackAfterTheEnd()
+    {
+        var r = Drive("닉님 하트 10개", """[ { "min": 10, "scene": "축하" } ]""", more: SmartHide, shows: (1, 6, Shown));
+        Assert.Equal(["GetSceneItemId", "GetSceneItemTransform", "x=-10000", "축하", "메인", "x=100"], r.Scenes.Calls);
+        Assert.Equal(["pause", "hide", "scene", "scene_back", "show", "resume"], r.Actions.Select(x => x.Action));
+        Assert.Contains(r.Log, l => l.Contains("알림 숨김: 축하 (후원알림) → 성공"));
+    }
+
+    [Fact]
+    public void SmartHideSendsNothingForOtherScenesOrWhenOffAndGoesOnWhenRefused()
+    {
+        const string Rule = """[ { "min": 10, "scene": "축하" } ]""";
+        var other = Drive("닉님 하트 10개", Rule, more: """, "alert_view": { "on": true, "hide": ["다른"] }""", shows: (1, 6, Shown));
+        var off = Drive("닉님 하트 10개", Rule, more: """, "alert_view": { "on": false, "hide": ["축하"] }""", shows: (1, 6, Shown));
+        Assert.Equal(["축하", "메인"], other.Scenes.Calls);
+        Assert.Equal(["축하", "메인"], off.Scenes.Calls);
+        var refused = Drive("닉님 하트 10개", Rule, more: SmartHide, scenes: new Scenes { Refuse = true }, shows: (1, 6, Shown));
+        Assert.Equal(["축하", "메인"], refused.Scenes.Set);
+        Assert.Equal(["pause", "hide", "scene", "scene_back", "resume"], refused.Actions.Select(x => x.Action));
+        Assert.StartsWith("실패", refused.Actions[1].Result);
+    }
+
+    [Fact]
+    public void DeckStepsAreRecordedAtTheirOwnTime()
+    {
+        var r = Drive("닉님 하트 10개", """
+            [ { "min": 10, "deck": { "id": "d", "name": "덱", "steps": [
+              { "type": "delay", "ms": 1600 }, { "type": "scene", "scene": "첫" }, { "type": "delay", "ms": 2000 }, { "type": "scene", "scene": "둘" } ] } } ]
+            """, shows: (1, 6, Shown));
+        var at = r.Actions.Where(x => x.Action == "scene").Select(x => TimeSpan.Parse(x.Time)).ToList();
+        Assert.Equal(["첫", "둘"], r.Scenes.Set.Take(2));
+        Assert.Equal(TimeSpan.FromSeconds(2), at[1] - at[0]);
+    }
+
     [Fact]
     public void DryRunSendsNothingAndLeavesTheMusic()
     {
-        var r = Drive("닉님 하트 10개", """[ { "min": 10, "scene": "축하" } ]""", dry: true, shows: (1, 6, Shown));
-        Assert.Empty(r.Scenes.Set);
+        var r = Drive("닉님 하트 10개", """[ { "min": 10, "scene": "축하" } ]""", dry: true, more: SmartHide, shows: (1, 6, Shown));
+        Assert.Empty(r.Scenes.Calls);
         Assert.Equal((0, 0), (r.Media.Paused, r.Media.Resumed));
-        Assert.Equal(["pause", "scene", "scene_back", "resume"], r.Actions.Select(x => x.Action));
+        Assert.Equal(["pause", "hide", "scene", "scene_back", "show", "resume"], r.Actions.Select(x => x.Action));
         Assert.All(r.Actions, x => Assert.StartsWith("시험 모드", x.Result));
     }
 
