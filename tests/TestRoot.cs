@@ -4,6 +4,9 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using NORVIVO.Stubs;
 
+// 시험들은 한 임시 폴더의 config.json·저장된 로그인·정적 상태를 함께 쓰므로 차례로 돈다.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORVIVO.Tests;
 
 /// <summary>
