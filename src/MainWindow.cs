@@ -78,7 +78,7 @@ public sealed class MainWindow : Window
         foreach (var name in T.ThemeOrder)
             themes.Children.Add(Btn(T.Label("theme_" + name), "Small", () => SetTheme(name)));
         head.Add(HBox([Logo(36), brand, Text("실전 모드", "Bold"), mode, themes], Gap, 2));
-        head.Add(HBox([obsPill.Item1, widgetPill.Item1, yyPill.Item1, deckPill.Item1, wallPill.Item1], HalfGap, 5), Gap);
+        head.Add(HBox([obsPill.Item1, widgetPill.Item1, yyPill.Item1, deckPill.Item1, wallPill.Item1, Btn(T.Label("wall_clear"), "Small", ClearWall)], HalfGap, 6), Gap);
         var menu = head.Add(new WrapPanel(), Gap);
         foreach (var b in Menu()) menu.Children.Add(b);
 
@@ -248,6 +248,7 @@ public sealed class MainWindow : Window
             now.Add(idle, Gap);
         }
         pause.Content = st.Status == "paused" ? "▶ 다시 감지" : "■ 일시정지";
+        if (st.Playing?.Rule != lit) RenderRules();                  // 연출 중인 규칙의 배지에 불을 켜고 끈다
 
         recent.Children.Clear();
         if (st.Recent.Count == 0) recent.Add(Text("아직 없음", "Muted"));
@@ -354,10 +355,19 @@ public sealed class MainWindow : Window
     void SetTheme(string name)
     {
         var used = T.Use(name, Application.Current.Resources);
-        ApplySettings(c => { c["theme"] = used; return 0; });
+        if (ApplySettings(c => { c["theme"] = used; return 0; }) == null) Dialogs.Message(this, "테마", LastSaveError);
+    }
+
+    /// <summary>시그벽의 [비우기] — 물어본 뒤 OBS 의 카드를 모두 지운다.</summary>
+    void ClearWall()
+    {
+        if (Dialogs.Message(this, T.Label("wall_clear"), T.Label("wall_clear_ask"), true, T.Label("wall_clear"), T.Label("dlg_cancel")))
+            SigWall.Get(Log).Clear();
     }
 
     // ───────────────── 연출 규칙 ─────────────────
+
+    string? lit;                                          // 규칙 칸이 불을 켠 규칙 (연출 중인 규칙)
 
     void RenderRules()
     {
@@ -370,7 +380,7 @@ public sealed class MainWindow : Window
             rules.Add(HBox([Text("프로필", "Muted"), pick], HalfGap, 2));
         }
         var list = saved.RulesJson();
-        string? hit = St.Playing?.Rule;
+        string? hit = lit = St.Playing?.Rule;
         foreach (var g in ConfigStore.GroupRules(list))
         {
             var first = list[g[0]]!;

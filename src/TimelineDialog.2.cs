@@ -20,7 +20,7 @@ namespace NORVIVO
         /// <summary>칸 조작 안내.</summary>
         public const string Hint =
             "빈 곳을 두 번 누르면 칸 추가 · 칸을 끌어서 옮기고 양 끝을 끌어서 길이 조절 · "
-            + "Delete 키로 삭제 · 타임라인 실행(방송 중 자동 연출)과 음원 파형은 다음 단계에서 붙어요";
+            + "Delete 키로 삭제 · 음원 파형은 다음 단계에서 붙어요";
 
         private readonly Window w;
         private readonly TimelineModel tl;
@@ -56,8 +56,7 @@ namespace NORVIVO
             length.LostFocus += (_, _) => LengthChanged();
 
             var preview = UiParts.Btn(UiParts.T.Label("timeline_preview"));
-            preview.IsEnabled = false;                     // 실행은 다음 단계 — 자리만 미리 보여 준다
-            preview.ToolTip = "타임라인 실행은 다음 단계에서 붙어요";
+            preview.IsEnabled = false;                     // 자리만 미리 보여 준다
             UiParts.Add(panel, UiParts.HBox(new FrameworkElement[] {
                 UiParts.Text("이름"), name, UiParts.Text("길이(초)"), length,
                 UiParts.Btn(UiParts.T.Label("timeline_audio"), onClick: PickAudio),

@@ -71,4 +71,16 @@ public class MainWindowTests
         ConfigStore.ApplyGroup(rules, [0, 1, 2], "delete", [], null, null, null, null);
         Assert.Equal("3", rules.Single()!["min"]!.ToJsonString());
     }
+
+    [Fact]
+    public void EveryThemeInTheOrderHasTheDefaultThemesColoursAndAStyle()
+    {
+        var ui = UiTheme.Load();
+        Assert.Equal(["rose", "dark"], ui.ThemeOrder);
+        foreach (var name in ui.ThemeOrder)
+        {
+            Assert.Equal(ui.Themes[ui.ThemeDefault].Keys.Order(), ui.Themes[name].Keys.Order());
+            Assert.True(ui.Styles.ContainsKey(name), name);
+        }
+    }
 }
