@@ -43,9 +43,10 @@ public static class AppInfo
     }
 
     public static bool BroadcastLogs => Ui.App.BroadcastLogs;
-    public static bool BjView { get; set; }
+    public static bool BjView { get; set; } = Dev["bj_view"] is JsonValue bj && bj.GetValueKind() == JsonValueKind.True;
     public static readonly string ViewVersion =
-        System.Environment.GetEnvironmentVariable("CS_BJ_VIEW_VER") is { Length: > 0 } v ? v : Version;
+        System.Environment.GetEnvironmentVariable("CS_BJ_VIEW_VER") is { Length: > 0 } v ? v
+        : Dev["version"] is JsonValue dv && dv.TryGetValue(out string? d) && d != "" ? d : Version;
 
     public static Dictionary<string, string> LoadUiFeatures() => UiTheme.Load().Features;
     public static bool FeatureOpen(string? opens, string version)

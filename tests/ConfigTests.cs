@@ -47,4 +47,18 @@ public class ConfigTests
         Assert.Null(Rule.Match(rules, "1,000"));   // 숫자만 판단한다
         Assert.Null(Rule.Match(rules, ""));
     }
+
+    [Fact]
+    public void TheStreamerViewClosesFeaturesThatOpenAboveItsVersion()
+    {
+        Assert.Equal("0.0.1", AppInfo.ViewVersion);                  // 개발 설정(dev.json)의 버전
+        Assert.True(AppInfo.FeatureOn("bratetec"));                  // 방송인 화면이 꺼져 있으면 모두 열림
+        AppInfo.BjView = true;
+        try
+        {
+            Assert.False(AppInfo.FeatureOn("bratetec"));             // 앱 버전에 열리는 기능 > 화면 버전
+            Assert.True(AppInfo.FeatureOn("없는 기능"));
+        }
+        finally { AppInfo.BjView = false; }
+    }
 }

@@ -42,8 +42,10 @@ static class TestRoot
         Service = new AccountService("http://127.0.0.1:" + FreePort()).Start();
         ui["app"]!["api_base"] = Dead;
         ui["app"]!["api_base_fallback"] = new JsonArray(Service.Base);
-        ui["app"]!["broadcast_logs"] = true;                         // 방송 기록 보내기 (LogUpload) 도 시험한다
         File.WriteAllText(Path.Combine(Dir, "shared", "ui.json"), ui.ToJsonString());
+        // 개발 설정: 방송인 화면은 끈 채 그 화면의 버전만 낮춰 둔다 (FeatureOn 시험이 화면을 켠다).
+        Directory.CreateDirectory(Path.Combine(Dir, "AutoState"));
+        File.WriteAllText(Path.Combine(Dir, "AutoState", "dev.json"), """{ "bj_view": false, "version": "0.0.1" }""");
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", bin + Path.DirectorySeparatorChar);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Dir, "local")).FullName);
     }

@@ -39,11 +39,29 @@ public class UpdatesTests
         acc.Signup("u" + Guid.NewGuid().ToString("N")[..8] + "@mail.com", "pass1", false, "panda", "", keep: false);
         var dir = Directory.CreateDirectory(Path.Combine(Util.DataDir, "logs")).FullName;
         var log = Path.Combine(dir, $"csharp_{Guid.NewGuid():N}.log");
-        File.WriteAllText(log, "[10:00:00.000] ● 방송 시작\n" + new string('가', NORVIVO.Stubs.AccountService.LogMax + 10) + "\n");
-        Assert.Equal(0, LogUpload.SendBroadcast(acc, log));          // 413 — 보내지 못했지만
-        Assert.Equal(0, LogUpload.SendBroadcast(acc, log));          // 끝까지 보낸 것으로 적어 다시 보내지 않는다
-        File.AppendAllText(log, "[10:00:01.000] ○ 방송 중지\n");
-        Assert.Equal(1, LogUpload.SendBroadcast(acc, log));          // 뒤에 붙은 줄만 보낸다
+        File.WriteAllText(log, "[10:00:00.000] ● 방송 시작\n" + new string('가', 5000) + "\n");
+        int max = TestRoot.Service.LogMax;
+        TestRoot.Service.LogMax = 1000;                              // 대역이 작은 기록만 받게
+        try
+        {
+            Assert.Equal(0, LogUpload.SendBroadcast(acc, log));      // 413 — 보내지 못했지만
+            Assert.Equal(0, LogUpload.SendBroadcast(acc, log));      // 끝까지 보낸 것으로 적어 다시 보내지 않는다
+            File.AppendAllText(log, "[10:00:01.000] ○ 방송 중지\n");
+            Assert.Equal(1, LogUpload.SendBroadcast(acc, log));      // 뒤에 붙은 줄만 보낸다
+        }
+        finally { TestRoot.Service.LogMax = max; }
+    }
+
+    [Fact]
+    public void ALongBroadcastLogGoesOutInFullPieces()
+    {
+        File.WriteAllText(TestRoot.Shared("config.json"), """{ "send_reports": true }""");
+        var acc = new Account();
+        acc.Signup("u" + Guid.NewGuid().ToString("N")[..8] + "@mail.com", "pass1", false, "panda", "", keep: false);
+        var log = Path.Combine(Directory.CreateDirectory(Path.Combine(Util.DataDir, "logs")).FullName, $"csharp_{Guid.NewGuid():N}.log");
+        var line = "[10:00:00.500] " + new string('가', 1000) + "\n";
+        File.WriteAllText(log, "[10:00:00.000] ● 방송 시작\n" + string.Concat(Enumerable.Repeat(line, 1500)));
+        Assert.Equal(2, LogUpload.SendBroadcast(acc, log));          // 1,000,000자 안쪽 두 덩이 모두 받았다
     }
 
     [Fact]

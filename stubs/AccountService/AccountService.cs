@@ -1,7 +1,8 @@
 // 대역(stand-in): 프로그램 자체 웹 서비스를 이 컴퓨터(127.0.0.1)에서 흉내 내는 작은 서버.
 // 계정은 메모리에만 둔다. 가입·로그인·저장된 로그인 이어 쓰기·로그아웃, SNS 시작·동의 화면·상태 묻기·
 // SNS 가입·연결·연결 끊기, 계정 정보(유료 요금제 없음), 기록 받기(너무 크면 413), 문의 목록·보내기,
-// 새 버전 정보(처음에는 새 버전 없음)와 새 버전이 없는 업데이트 목록을 답한다. 실제 서비스가 아니다.
+// 새 버전 정보(처음에는 새 버전 없음)와 새 버전이 없는 업데이트 목록을 답하고, 약관·개인정보·문의 안내의
+// 짧은 페이지를 보여 준다. 실제 서비스가 아니다.
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -10,8 +11,8 @@ namespace NORVIVO.Stubs;
 
 public sealed class AccountService
 {
-    /// <summary>기록 한 번에 받는 글자 크기 (넘으면 413).</summary>
-    public const int LogMax = 200_000;
+    /// <summary>기록 한 번에 받는 글자 크기 (넘으면 413). 프로그램이 나누어 보내는 한 덩이(머리줄 포함 1,000,000자 안쪽)는 받는다.</summary>
+    public int LogMax { get; set; } = 1_000_000;
     /// <summary>한 계정에 로그인할 수 있는 기기 수 (넘으면 device_locked).</summary>
     public const int Devices = 2;
     /// <summary>새 버전 정보 (GET /v1/releases). 처음에는 알릴 새 버전이 없다.</summary>
@@ -27,6 +28,10 @@ public sealed class AccountService
         public int Logs;
     }
     sealed class SnsState { public string Provider = ""; public User? LinkTo; public string? Email; }
+
+    /// <summary>문의 주제 코드 → 목록에 보이는 이름 (프로그램의 문의 창이 고르는 차례).</summary>
+    static readonly Dictionary<string, string> Topics = new() { ["idea"] = "아이디어", ["review"] = "후기", ["issue"] = "문제", ["suggest"] = "제안", ["etc"] = "기타" };
+    static readonly Dictionary<string, string> Pages = new() { ["/terms"] = "이용약관", ["/privacy"] = "개인정보 처리방침", ["/support"] = "문의" };
 
     readonly Dictionary<string, User> users = [];
     readonly Dictionary<string, User> tokens = [];
@@ -218,8 +223,15 @@ public sealed class AccountService
             case ("GET", "/v1/support"):
                 return new JsonObject { ["items"] = new JsonArray([.. Auth(req).Support.Select(x => (JsonNode)x.DeepClone())]) };
             case ("POST", "/v1/support"):
-                Auth(req).Support.Add(new JsonObject { ["created_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["topic_name"] = S(b["topic"]), ["body"] = S(b["body"]), ["status"] = "wait" });
+                Auth(req).Support.Add(new JsonObject
+                {
+                    ["created_at"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+                    ["topic_name"] = Topics.GetValueOrDefault(S(b["topic"]), S(b["topic"])), ["body"] = S(b["body"]), ["status"] = "wait",
+                });
                 return new JsonObject();
+            case ("GET", "/terms" or "/privacy" or "/support"):
+                var title = Pages[path];
+                return $"<!doctype html><meta charset=utf-8><title>{title}</title><h1>{title}</h1><p>계정 서비스 대역의 안내 페이지예요. 실제 서비스가 아니에요.</p>";
         }
         // 업데이트 목록 — 새 버전 없음.
         if (m == "GET" && path.StartsWith("/v1/updates/") && path.EndsWith(".json")) return new JsonObject { ["Assets"] = new JsonArray() };
