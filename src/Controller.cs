@@ -92,13 +92,7 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         var left = hidden?.Scene == name ? null : hidden;     // 떠나는 장면에서 숨긴 알림 소스
         if (left != null) hidden = null;
         if (hidden == null && cfg.AlertView is { On: true } v && v.Hide.Contains(name)) Hide(now, name);
-        string result;
-        if (cfg.DryRun) result = Dry;
-        else
-        {
-            try { result = scenes.SetScene(name, out var err) ? "성공" : "실패 " + err; }
-            catch (Exception e) { result = "실패 " + e.Message; }
-        }
+        string result = cfg.DryRun ? Dry : Try(() => scenes.SetScene(name, out var err) ? "성공" : "실패 " + err);
         if (action == "scene") switched = true;
         Act(now, action, name, "", result);
         if (left is { } l) Show(now, l);
@@ -135,6 +129,7 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
         return scenes.Req("SetSceneItemTransform", d) != null;
     }
 
+    /// <summary>OBS·YYCam 에 보내는 한 동작의 결과 — 예외는 "실패 까닭" 으로.</summary>
     private static string Try(Func<string> run)
     {
         try { return run(); }
@@ -143,21 +138,12 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
 
     private void Press(double now, string tag, string name)
     {
-        string result;
-        try { result = YYCam.Press(tag, cfg.DryRun).Result; }
-        catch (Exception e) { result = "실패 " + e.Message; }
-        Act(now, "yycam", name, tag, result);
+        Act(now, "yycam", name, tag, Try(() => YYCam.Press(tag, cfg.DryRun).Result));
     }
 
     private void Keys(double now, List<int> k)
     {
-        string result;
-        if (cfg.DryRun) result = Dry;
-        else
-        {
-            try { result = YYCam.SendKeys(k[0], k[1]) ? "성공" : "실패 키 입력 안 됨"; }
-            catch (Exception e) { result = "실패 " + e.Message; }
-        }
+        string result = cfg.DryRun ? Dry : Try(() => YYCam.SendKeys(k[0], k[1]) ? "성공" : "실패 키 입력 안 됨");
         Act(now, "keys", StreamDeck.KeyText(k[0], k[1]), "", result);
     }
 
