@@ -130,7 +130,7 @@ public sealed class Config
     /// <summary>한 규칙이 규칙 칸에서 쓰는 모양과 같은지. min 은 반드시 정수, 그 밖은 없거나 쓰는 형식이어야 한다.</summary>
     internal static bool OkRule(JsonNode? n) =>
         n is JsonObject r && IsInt(r["min"]) && Opt2(r, "max", IsInt)
-        && new[] { "scene", "name", "timeline" }.All(k => Opt2(r, k, IsStr))
+        && new[] { "scene", "name", "timeline", "group" }.All(k => Opt2(r, k, IsStr))
         && new[] { "keep", "off" }.All(k => Opt2(r, k, IsBool))
         && (r["yycam"] == null || r["yycam"] is JsonObject y && Opt2(y, "tag", IsStr) && Opt2(y, "name", IsStr))
         && (r["deck"] == null || OkDeck(r["deck"]));
