@@ -110,19 +110,21 @@ public sealed class Config
                 JsonArray kept = new();
                 for (int i = 0; i < ws.Count; i++)
                 {
-                    // min is required and must fit an int; max and caption may be missing or null.
-                    // Anything else would make Deserialize throw for the whole file.
-                    if (ws[i] is JsonObject w && IsInt(w["min"]) && Opt2(w, "max", IsInt) && Opt2(w, "caption", IsBool)) kept.Add(w.DeepClone());
+                    // min is required and must fit an int; max may be missing or null, caption may be
+                    // missing but not null (Caption is a bool). Anything else would make Deserialize
+                    // throw for the whole file.
+                    if (ws[i] is JsonObject w && IsInt(w["min"]) && Opt2(w, "max", IsInt) && (!w.ContainsKey("caption") || IsBool(w["caption"]))) kept.Add(w.DeepClone());
                     else bad.Add($"sig_wall_rules[{i}]");
                 }
                 o["sig_wall_rules"] = kept;
             }
         }
-        // A null alert_view is left as is and becomes a null AlertView.
+        // A null alert_view is left as is and becomes a null AlertView. Inside it, on and hide may
+        // be missing but not null, since On is a bool and the controller reads Hide.
         if (o.ContainsKey("alert_view") && o["alert_view"] != null)
         {
-            if (o["alert_view"] is not JsonObject av || !Opt2(av, "on", IsBool)
-                || !Opt2(av, "hide", h => h is JsonArray a && a.All(IsStr)))
+            if (o["alert_view"] is not JsonObject av || av.ContainsKey("on") && !IsBool(av["on"])
+                || av.ContainsKey("hide") && !(av["hide"] is JsonArray a && a.All(IsStr)))
                 Drop("alert_view");
         }
     }

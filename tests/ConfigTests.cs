@@ -12,9 +12,10 @@ public class ConfigTests
             { "dry_run": "yes", "main_scene": "메인", "sound_threshold": 0.3,
               "profiles": [ { "name": "기본", "rules": [ { "min": 1, "scene": "A" }, { "min": "x" }, { "min": 5, "max": 1.5 }, { "min": 2, "group": 5 } ] },
                             { "name": 3 } ],
-              "sig_wall_rules": [ { "min": 10 }, { "max": 2 } ] }
+              "sig_wall_rules": [ { "min": 10 }, { "max": 2 }, { "min": 3, "caption": null } ],
+              "alert_view": { "on": null } }
             """);
-        Assert.Equal(["dry_run", "profiles[0].rules[1]", "profiles[0].rules[2]", "profiles[0].rules[3]", "profiles[1]", "sig_wall_rules[1]"], Config.Dropped);
+        Assert.Equal(["dry_run", "profiles[0].rules[1]", "profiles[0].rules[2]", "profiles[0].rules[3]", "profiles[1]", "sig_wall_rules[1]", "sig_wall_rules[2]", "alert_view"], Config.Dropped);
         Assert.True(cfg.DryRun);                       // 버린 값은 기본값으로
         Assert.Equal("메인", cfg.MainScene);
         Assert.Equal(0.3, cfg.SoundThreshold);
