@@ -151,8 +151,9 @@ public sealed class GiftRuns
                         if (step != 0)
                         {
                             // Gifts held back before the run turned on are recorded as members
-                            // now. This is done only for ±1 runs, never for same-amount runs.
-                            foreach (var g in r.Gifts) AddMember(g, t);
+                            // now. This is done only for ±1 runs, never for same-amount runs. The
+                            // last one is this gift, which is added once below.
+                            foreach (var g in r.Gifts.SkipLast(1)) AddMember(g, t);
                             members = true;
                         }
                     }

@@ -13,6 +13,8 @@ public class GiftTests
         var start = Assert.Single(g.Feed(6, "u1", "닉", 6).Events);
         Assert.Equal(("start", "bratetec", 4L, 6L, 3, 15L), (start.Phase, start.Type, start.First, start.Last, start.Count, start.Total));
         Assert.True(g.IsMember("닉", 5));
+        Assert.True(g.Take("닉", 6));
+        Assert.False(g.IsMember("닉", 6));                 // 세 번째 선물도 한 번만 구성원
     }
 
     [Fact]
