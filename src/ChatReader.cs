@@ -186,7 +186,7 @@ public sealed class ChatReader : IDisposable
 
     void Open()
     {
-        ChatUrl = pageUrl;
+        ChatUrl = string.IsNullOrEmpty(pageUrl) ? null : pageUrl;   // 비면 HeartUrl 이 후원알림 위젯 주소로
         var wb = WidgetBrowser.Get();
         if (string.IsNullOrEmpty(pageUrl))
         {

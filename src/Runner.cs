@@ -205,7 +205,7 @@ public sealed class Runner(Action<string> log)
             var entrance = Entrance.Get(log);
             entrance.Busy = () => s.EntBusy;
             entrance.React = () => s.EntReact;
-            chat = new ChatReader(ChatReader.HeartUrl()!, widget.Write, OnSpon, log,
+            chat = new ChatReader(ChatReader.ChatUrl ?? "", widget.Write, OnSpon, log,
                 onFan: entrance.OnFan, onBj: entrance.SetBj, onRun: runs.Enqueue).Start();
         }
 

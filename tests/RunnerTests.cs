@@ -120,6 +120,8 @@ public class RunnerTests
         {
             Assert.Contains(log, l => l.Contains("'팬더 알림'을(를) 씁니다"));
             Assert.DoesNotContain(log, l => l.Contains("('후원알림')"));
+            Assert.Null(ChatReader.ChatUrl);                                      // 채팅 위젯이 없으면 하트는 알림 위젯에서
+            Assert.Equal("https://pandahp.kr/alert/시험", ChatReader.HeartUrl());
             r.Reload();
             r.Command("check");
             r.RunCommands();
