@@ -146,9 +146,10 @@ public sealed class BratetecRuleDialog
     {
         var nm = name.Text.Trim();
         if (nm == "") return "이름을 넣어 주세요.";
-        // DigitsOnly leaves only digits here, so int.Parse fails only on a value too large for
-        // int.
-        if (count.Text == "" || int.Parse(count.Text) < 2) return "끝 개수는 2개 이상이에요.";
+        // DigitsOnly leaves only digits here, so parsing fails only on a value too large for int.
+        if (count.Text == "") return "끝 개수는 2개 이상이에요.";
+        if (!int.TryParse(count.Text, out int n)) return "끝 개수가 너무 커요.";
+        if (n < 2) return "끝 개수는 2개 이상이에요.";
         var t = Kinds[Math.Max(0, kind.SelectedIndex)];
         if (t == "file" && file is null) return "음원 파일을 골라 주세요.";
         if (t == "source" && source.SelectedItem is not string) return "OBS 소스를 골라 주세요.";
@@ -156,7 +157,7 @@ public sealed class BratetecRuleDialog
             : t == "source" ? new Sound(null, (string)source.SelectedItem!) : null;
         // The placeholder entry maps back to a null scene, meaning the scene is left as it is.
         var sc = scene.SelectedItem as string ?? "(장면 그대로)";
-            return new BratetecRule(nm, int.Parse(count.Text), sc == "(장면 그대로)" ? null : sc, sound);
+            return new BratetecRule(nm, n, sc == "(장면 그대로)" ? null : sc, sound);
     }
 
     private void Save()

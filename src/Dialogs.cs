@@ -186,11 +186,12 @@ public sealed class SigWallRuleDialog
     private object Build()
     {
         if (min.Text == "") return "하트 개수를 입력해 주세요.";
-        // The field only ever holds digits, so an empty string is the one parse failure checked; a
-        // number beyond int range would still throw here.
-        int m = int.Parse(min.Text);
+        // The field only ever holds digits, so beside an empty string the one parse failure is a
+        // number beyond int range.
+        if (!int.TryParse(min.Text, out int m)) return "하트 개수가 너무 커요.";
         if (m < 1) return "하트 개수는 1개부터예요.";
-        int? mx = max.Text == "" ? null : int.Parse(max.Text);
+        int? mx = null;
+        if (max.Text != "") { if (!int.TryParse(max.Text, out int x)) return "끝 개수가 너무 커요."; mx = x; }
         // Max equal to Min is allowed and matches exactly one count.
         if (mx is { } hi && hi < m) return "끝 개수가 시작보다 작아요.";
         return new WallRule { Min = m, Max = mx, Caption = caption.IsChecked == true };

@@ -130,8 +130,8 @@ public sealed class RuleDialog
     private object Build()
     {
         if (min.Text == "") return "하트 개수를 입력해 주세요.";
-        int a = int.Parse(min.Text); int? b;
-        if (kind.SelectedIndex == 1) { if (max.Text == "") return "구간의 끝 개수를 입력해 주세요."; b = int.Parse(max.Text); if (b < a) return "구간의 끝 개수가 시작보다 작아요."; }
+        if (!int.TryParse(min.Text, out int a)) return "하트 개수가 너무 커요."; int? b;
+        if (kind.SelectedIndex == 1) { if (max.Text == "") return "구간의 끝 개수를 입력해 주세요."; if (!int.TryParse(max.Text, out int x)) return "구간의 끝 개수가 너무 커요."; b = x; if (b < a) return "구간의 끝 개수가 시작보다 작아요."; }
         else b = kind.SelectedIndex == 0 ? a : (int?)null;
         var sc = (scene.SelectedItem as string ?? "").Trim();
         var tl = timeline.SelectedItem as string;
