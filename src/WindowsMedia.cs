@@ -199,18 +199,29 @@ public sealed class WindowsMedia : IMedia
         });
     }
 
-    private static List<MediaInfo> MuteAll(List<string> skip) => InCom(() =>
+    private static List<MediaInfo> MuteAll(List<string> skip)
     {
+        // The list lives out here, so sessions muted before the wait gives up are still returned
+        // for Resume to unmute; after it gives up (late), nothing more is muted.
         var got = new List<(string, int, bool)>();
-        MuteSessions(skip, null, (n, pid, v) =>
+        var late = false;
+        InCom(() =>
         {
-            v.Mute = true;
-            // The mute state is read back rather than assumed, so Ok reflects what the session
-            // actually accepted.
-            got.Add((n, pid, v.Mute));
+            MuteSessions(skip, null, (n, pid, v) =>
+            {
+                lock (got)
+                {
+                    if (late) return;
+                    v.Mute = true;
+                    // The mute state is read back rather than assumed, so Ok reflects what the
+                    // session actually accepted.
+                    got.Add((n, pid, v.Mute));
+                }
+            });
+            return new();
         });
-        return ByPid(got);
-    });
+        lock (got) { late = true; return ByPid(got); }
+    }
 
     private static List<MediaInfo> Unmute(List<MediaInfo> muted)
     {
