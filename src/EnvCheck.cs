@@ -139,14 +139,14 @@ public static class EnvCheck
         return (bool?)resp["requestStatus"]?["result"] == true ? resp["responseData"] as JsonObject ?? new JsonObject() : null;
     }
 
-    /// <summary>장면(중첩 장면·그룹 포함)을 내려가며 후원알림 위젯 참조를 찾는다 — 이미 본 장면은 다시 보지 않는다.
+    /// <summary>장면(중첩 장면·그룹 포함)을 내려가며 후원알림 위젯 참조를 찾는다 — 지금 내려가는 길에 있는 장면은 다시 보지 않는다.
     /// 반환: "ok"(켜진 참조 발견) / "hidden"(있으나 숨김) / null(없음).</summary>
     private static string? FindInScene(Func<string, JsonObject, JsonObject> request, string scene, string source, bool isGroup,
                                        HashSet<string> seen)
     {
         // Marking the scene as seen before descending stops nested scenes that refer to each other
-        // from recursing forever. The set is shared across the whole walk, so a scene reached
-        // twice is searched only the first time.
+        // from recursing forever. It is unmarked on the way back, so a scene reached again by
+        // another path (say, an enabled one after a disabled one) is searched again.
         if (!seen.Add(scene)) return null;
         var items = Data(request, isGroup ? "GetGroupSceneItemList" : "GetSceneItemList", new JsonObject { ["sceneName"] = scene })?["sceneItems"] as JsonArray ?? new JsonArray();
         string? found = null;
@@ -164,9 +164,10 @@ public static class EnvCheck
             if (state != null && (bool?)it["sceneItemEnabled"] == false) state = "hidden";
             // One visible reference is enough, so the walk stops at the first "ok". Otherwise the
             // first "hidden" found is kept and returned once the loop ends.
-            if (state == "ok") return "ok";
+            if (state == "ok") { seen.Remove(scene); return "ok"; }
             found ??= state;
         }
+        seen.Remove(scene);
         return found;
     }
 

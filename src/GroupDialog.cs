@@ -93,7 +93,7 @@ public sealed class GroupDialog
 
         var (win, body) = Dialogs.NewDialog(owner, UiParts.T.Label("group_title"), 640, true);
         this.w = win;
-        w.Closed += (_, _) => Stop();
+        w.Closed += (_, _) => { Stop(); player?.Close(); };
 
         // 맨 위 가이드 버튼.
         body.Add(UiParts.HBox([Dialogs.GuideButton(w, "group")], null, 0));

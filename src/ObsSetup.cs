@@ -340,7 +340,7 @@ public static class ObsSetup
         // A running OBS keeps its own settings in memory, so this write only takes effect at the
         // next OBS start.
         if (!enabled)
-            log($"✔ 설정 파일 변경: {string.Join(", ", WriteEnabled(path, cfg))} ({path})");
+            log($"✔ 설정 파일 변경: {string.Join(", ", EnableIfOff(path))} ({path})");
 
         string status;
         if (!running)

@@ -243,9 +243,10 @@ namespace NORVIVO {
                     ? items.Select(x => "⚠ " + x.Text).ToList()
                     : new List<string> { "✔ " + UiParts.T.Label("check_ok") };
                 checking = false;
-            } else if ((kind == "widget" || kind == "source") && Order[i] == "source") {
-                // A widget or source change drops the old check result while the source page is
-                // open. The next ShowPage then runs a fresh check automatically.
+            } else if (kind == "widget" || kind == "source") {
+                // A widget or source change (also the connection coming up) drops the old check
+                // result or waiting hint. The next ShowPage of the source page then runs a fresh
+                // check automatically.
                 checkLines = null;
             } else if (kind == "alert") {
                 alerts.Add((AlertInfo)data);

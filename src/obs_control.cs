@@ -74,20 +74,26 @@ public sealed class ObsConnection : IDisposable
         // Recording opens after the connect succeeds, so a failed connect leaves no empty record
         // file, and the Hello is recorded too.
         if (recordPath != null) rec = OpenRecord(recordPath);
-        // The first message from the server is Hello; its d.authentication is present only when
-        // the server requires a password.
-        var hello = (JsonNode.Parse(Recv())!["d"])!.AsObject();
-        var identify = new JsonObject { ["rpcVersion"] = 1, ["eventSubscriptions"] = events };
-        if (hello["authentication"] is JsonObject auth)
+        try
         {
-            // Secret is base64(sha256(password + salt)); the sent value is base64(sha256(secret +
-            // challenge)). A missing password concatenates as empty.
-            var b64 = B64Sha((string?)cfg["server_password"] + (string)auth["salt"]!);
-            identify["authentication"] = B64Sha(b64 + (string)auth["challenge"]!);
+            // The first message from the server is Hello; its d.authentication is present only when
+            // the server requires a password.
+            var hello = (JsonNode.Parse(Recv())!["d"])!.AsObject();
+            var identify = new JsonObject { ["rpcVersion"] = 1, ["eventSubscriptions"] = events };
+            if (hello["authentication"] is JsonObject auth)
+            {
+                // Secret is base64(sha256(password + salt)); the sent value is base64(sha256(secret +
+                // challenge)). A missing password concatenates as empty.
+                var b64 = B64Sha((string?)cfg["server_password"] + (string)auth["salt"]!);
+                identify["authentication"] = B64Sha(b64 + (string)auth["challenge"]!);
+            }
+            Send(new JsonObject { ["op"] = 1, ["d"] = identify }.ToJsonString());
+            // Identify must be confirmed before any request is sent; the reply body is not inspected.
+            Recv(); // Identified
         }
-        Send(new JsonObject { ["op"] = 1, ["d"] = identify }.ToJsonString());
-        // Identify must be confirmed before any request is sent; the reply body is not inspected.
-        Recv(); // Identified
+        // A refused password or a socket closed during the handshake throws; the socket and the
+        // record file opened above are released before the error goes on.
+        catch { Dispose(); throw; }
     }
 
     // obs-websocket v5 인증: base64(sha256(s)).
