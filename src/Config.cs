@@ -113,7 +113,7 @@ public sealed class Config
                     // min is required and must fit an int; max may be missing or null, caption may be
                     // missing but not null (Caption is a bool). Anything else would make Deserialize
                     // throw for the whole file.
-                    if (ws[i] is JsonObject w && IsInt(w["min"]) && Opt2(w, "max", IsInt) && (!w.ContainsKey("caption") || IsBool(w["caption"]))) kept.Add(w.DeepClone());
+                    if (ws[i] is JsonObject w && IsInt(w["min"]) && Opt2(w, "max", IsInt) && OptNotNull(w, "caption", IsBool)) kept.Add(w.DeepClone());
                     else bad.Add($"sig_wall_rules[{i}]");
                 }
                 o["sig_wall_rules"] = kept;
@@ -123,12 +123,14 @@ public sealed class Config
         // be missing but not null, since On is a bool and the controller reads Hide.
         if (o.ContainsKey("alert_view") && o["alert_view"] != null)
         {
-            if (o["alert_view"] is not JsonObject av || av.ContainsKey("on") && !IsBool(av["on"])
-                || av.ContainsKey("hide") && !(av["hide"] is JsonArray a && a.All(IsStr)))
+            if (o["alert_view"] is not JsonObject av || !OptNotNull(av, "on", IsBool)
+                || !OptNotNull(av, "hide", h => h is JsonArray a && a.All(IsStr)))
                 Drop("alert_view");
         }
     }
     private static bool Opt2(JsonObject o, string k, Func<JsonNode?, bool> check) => !o.ContainsKey(k) || o[k] == null || check(o[k]);
+    /// <summary>Opt2 와 같되 null 은 안 된다 — null 을 받지 못하는 속성(bool, 컨트롤러가 읽는 목록)에.</summary>
+    private static bool OptNotNull(JsonObject o, string k, Func<JsonNode?, bool> check) => !o.ContainsKey(k) || check(o[k]);
     /// <summary>한 규칙이 규칙 칸에서 쓰는 모양과 같은지. min 은 반드시 정수, 그 밖은 없거나 쓰는 형식이어야 한다.</summary>
     internal static bool OkRule(JsonNode? n) =>
         n is JsonObject r && IsInt(r["min"]) && Opt2(r, "max", IsInt)
