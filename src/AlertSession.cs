@@ -20,10 +20,10 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
     /// <summary>이때까지 소리가 없으면 조용한 알림 (Config.NoSoundAfter 기본값).</summary>
     public const double NoSoundAfter = 2.5;
 
-    public sealed record E(string Kind, string Reason);
+    public sealed record Event(string Kind, string Reason);
     public sealed record Job(int AlertNo, double Due);
     /// <summary>후원자가 정해진 알림. 끝까지 읽지 못하면 Nick·Count 가 null.</summary>
-    public sealed record X(Alert Alert, string? Nick, string? Count);
+    public sealed record Assigned(Alert Alert, string? Nick, string? Count);
 
     /// <summary>소리 판단 — Loud(t0, t1) 가 그 사이에 소리가 났는지 답한다. 없으면 판단하지 않는다.</summary>
     public sealed class Detector { public Func<double, double, bool>? Loud; }
@@ -38,9 +38,9 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
     private readonly List<Job> jobs = [];
     private bool told;
 
-    public IEnumerable<E> Frame(double now, RgbaImage img)
+    public IEnumerable<Event> Frame(double now, RgbaImage img)
     {
-        var evs = new List<E>();
+        var evs = new List<Event>();
         bool same = RgbaImage.SameBytes(last?.Px, img.Px);
         // 같은 크기면 앞 화면 버퍼를 다시 쓴다 — 매 장 새로 잡지 않는다.
         if (last != null && last.W == img.W && last.H == img.H) Buffer.BlockCopy(img.Px, 0, last.Px, 0, img.Px.Length);
@@ -75,7 +75,7 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
 
     private static RgbaImage Band(RgbaImage img) => img.Crop(0, (int)(img.H * 0.62), img.W, (int)(img.H * 0.71));
 
-    private void Begin(double now, string reason, RgbaImage img, List<E> evs)
+    private void Begin(double now, string reason, RgbaImage img, List<Event> evs)
     {
         Cur = new Alert { No = ++no, Start = now, StartReason = reason };
         band = null;
@@ -83,17 +83,17 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
         told = false;
         jobs.Clear();
         jobs.AddRange(ReadAfter.Select(d => new Job(Cur.No, now + d)));
-        evs.Add(new E("start", reason));
+        evs.Add(new Event("start", reason));
     }
 
-    private void Finish(double end, string reason, List<E> evs)
+    private void Finish(double end, string reason, List<Event> evs)
     {
         var a = Cur!;
         a.End = end;
         a.EndReason = reason;
         Cur = null;
         jobs.Clear();
-        evs.Add(new E("end", reason));
+        evs.Add(new Event("end", reason));
         onAlert(a);
     }
 
@@ -117,13 +117,13 @@ public sealed class AlertSession(Func<RgbaImage, List<string>> readText, Action<
     }
 
     /// <summary>후원자가 정해진 알림을 한 번 내보낸다. 읽을 차례를 다 쓰고도 모르면 모르는 채로 내보낸다.</summary>
-    public IEnumerable<X> Tick(double now)
+    public IEnumerable<Assigned> Tick(double now)
     {
         var a = Cur;
         if (a == null || told) return [];
         if (a.Donor == null && readDom() is { } dom) Got(AlertRules.Parse(dom), "DOM");
-        if (a.Donor is var (nick, count)) { told = true; return [new X(a, nick, count)]; }
-        if (jobs.Count == 0 && now - a.Start >= ReadAfter[^1]) { told = true; return [new X(a, null, null)]; }
+        if (a.Donor is var (nick, count)) { told = true; return [new Assigned(a, nick, count)]; }
+        if (jobs.Count == 0 && now - a.Start >= ReadAfter[^1]) { told = true; return [new Assigned(a, null, null)]; }
         return [];
     }
 }

@@ -148,7 +148,7 @@ public sealed class Controller(Config cfg, ISceneControl scenes, IAudioPeaks aud
     }
 
     /// <summary>후원자가 정해진 알림 — 규칙을 골라 연출을 시작한다.</summary>
-    public void OnAssigned(AlertSession.X x, double now)
+    public void OnAssigned(AlertSession.Assigned x, double now)
     {
         var a = alert = x.Alert;
         string nick = x.Nick ?? "?", cnt = x.Count ?? "";

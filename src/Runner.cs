@@ -399,7 +399,7 @@ public sealed class Runner(Action<string> log)
                     log($"[{Util.Ts(now)}] ▷ 수동 시험: 하트 {parts[1]}개");
                     OnEnd("수동 시험", now);
                     ctl.OnStart(a, now);
-                    ctl.OnAssigned(new AlertSession.X(a, "수동 시험", parts[1]), now);
+                    ctl.OnAssigned(new AlertSession.Assigned(a, "수동 시험", parts[1]), now);
                     s.TestUntil = now + TestLen;
                     s.Lock = "수동 시험";
                     break;
