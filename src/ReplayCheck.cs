@@ -212,15 +212,15 @@ public static class ReplayCheck
     private static List<string> Compare(List<Alert> rows, List<ActionRecord> actions, JsonNode exp)
     {
         var diffs = new List<string>();
-        var ea = exp["alerts"]!.AsArray();
-        if (ea.Count != rows.Count)
-            diffs.Add($"알림 수: C# {rows.Count} / Python {ea.Count}");
+        var expAlerts = exp["alerts"]!.AsArray();
+        if (expAlerts.Count != rows.Count)
+            diffs.Add($"알림 수: C# {rows.Count} / Python {expAlerts.Count}");
         // Only the common prefix is compared field by field; a count mismatch is reported once
         // above.
-        for (int i = 0; i < Math.Min(ea.Count, rows.Count); i++)
+        for (int i = 0; i < Math.Min(expAlerts.Count, rows.Count); i++)
         {
             var a = rows[i];
-            var e = ea[i]!;
+            var e = expAlerts[i]!;
             // A missing donor compares as empty nickname and count.
             var (nn, cn) = a.Donor ?? ("", "");
             var got = new Dictionary<string, string>
@@ -247,13 +247,13 @@ public static class ReplayCheck
             if (Math.Abs(sec - (double)e["seconds"]!) > 0.0101)
                 diffs.Add($"알림 #{i + 1} seconds: C# {sec} / Python {e["seconds"]}");
         }
-        var ea2 = exp["actions"]!.AsArray();
-        if (ea2.Count != actions.Count)
-            diffs.Add($"동작 수: C# {actions.Count} / Python {ea2.Count}");
-        for (int i = 0; i < Math.Min(ea2.Count, actions.Count); i++)
+        var expActions = exp["actions"]!.AsArray();
+        if (expActions.Count != actions.Count)
+            diffs.Add($"동작 수: C# {actions.Count} / Python {expActions.Count}");
+        for (int i = 0; i < Math.Min(expActions.Count, actions.Count); i++)
         {
             var a = actions[i];
-            var e = ea2[i]!;
+            var e = expActions[i]!;
             foreach (var (k, v) in new[]
             {
                 ("time", a.Time), ("alert_no", a.AlertNo), ("action", a.Action),
