@@ -37,9 +37,8 @@ public static class Cleanup
         // runs.
         foreach (var f in files.OrderBy(f => f.LastWriteTimeUtc).ThenBy(f => f.FullName, StringComparer.Ordinal))
         {
-            // Cap is 1 GiB (1024 × 1024 × 1024 bytes), matching MaxMb; deletion stops as soon as
-            // the total fits.
-            if (total <= 1024L * 1024 * 1024) break;
+            // Cap is MaxMb MB; deletion stops as soon as the total fits.
+            if (total <= MaxMb * 1024L * 1024) break;
             // A failed delete leaves total unchanged, so the loop keeps deleting later files to
             // make up for it.
             try { long len = f.Length; f.Delete(); total -= len; n2++; freed2 += len; } catch { }

@@ -141,7 +141,7 @@ public sealed class GiftRuns
                         r.On = true; r.Parked = null;
                         events.Add(Ev("resume", r, who));
                     }
-                    else if (r.Parked == null && r.Seg >= 3)
+                    else if (r.Parked == null && r.Seg >= RunMin)
                     {
                         r.On = true;
                         events.Add(Ev("start", r, who));
